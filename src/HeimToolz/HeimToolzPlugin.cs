@@ -7,12 +7,295 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace HeimToolz
 {
+    /// <summary>
+    /// The core plug-in: owns the one config file and drives, from Update, the features that no
+    /// patch starts. Its patch classes are installed by RuntimeHost, not here.
+    /// </summary>
+    [BepInPlugin("HeimToolz.Valheim", "HeimToolz", "1.0.10")]
+    public class HeimToolzPlugin : BaseUnityPlugin
+    {
+        public static HeimToolzPlugin Instance;
+        // Static and not readonly: other parts find these by name and replace them.
+        public static ConfigEntry<bool> MasterEnabled;
+        public static ConfigEntry<bool> CarryWeightEnabled;
+        public static ConfigEntry<float> CarryWeightMultiplier;
+        public static ConfigEntry<bool> RegenerationEnabled;
+        public static ConfigEntry<float> StaminaCostMultiplier;
+        public static ConfigEntry<float> StaminaRegenMultiplier;
+        public static ConfigEntry<float> StaminaRegenDelayMultiplier;
+        public static ConfigEntry<float> EitrRegenRate;
+        public static ConfigEntry<float> HealthRegenDelayMultiplier;
+        public static ConfigEntry<float> HealthRegenMultiplier;
+        public static ConfigEntry<bool> AutoConsumeExtraSlotsFood;
+        public static ConfigEntry<bool> WaterEquipmentEnabled;
+        public static ConfigEntry<bool> FastToolsEnabled;
+        public static ConfigEntry<float> BuildStaminaMultiplier;
+        public static ConfigEntry<float> PlaceDelay;
+        public static ConfigEntry<float> RemoveDelay;
+        public static ConfigEntry<bool> SkipIntroEnabled;
+        public static ConfigEntry<bool> FermenterEnabled;
+        public static ConfigEntry<float> FermenterMinutes;
+        public static ConfigEntry<bool> FermenterShowProgress;
+        public static ConfigEntry<bool> FermenterNoCover;
+        public static ConfigEntry<bool> BuildSpaceEnabled;
+        public static ConfigEntry<float> BuildRadiusMultiplier;
+        public static ConfigEntry<bool> NoRainDamageEnabled;
+        public static ConfigEntry<bool> BeehiveEnabled;
+        public static ConfigEntry<float> HoneyProductionSeconds;
+        public static ConfigEntry<int> MaximumHoney;
+        public static ConfigEntry<bool> FasterBoatsEnabled;
+        public static ConfigEntry<float> BoatWindMultiplier;
+        public static ConfigEntry<float> BoatRudderMultiplier;
+        public static ConfigEntry<bool> QuickCartEnabled;
+        public static ConfigEntry<bool> QuickCartOutOfPlace;
+        public static ConfigEntry<float> QuickCartDistance;
+        public static ConfigEntry<bool> PathfinderEnabled;
+        public static ConfigEntry<bool> PathfinderDisableInDungeons;
+        public static ConfigEntry<bool> BossPowersEnabled;
+        public static ConfigEntry<bool> BossPowersRequireDefeat;
+        public static ConfigEntry<bool> BossEikthyrEnabled;
+        public static ConfigEntry<bool> BossElderEnabled;
+        public static ConfigEntry<bool> BossBonemassEnabled;
+        public static ConfigEntry<bool> BossModerEnabled;
+        public static ConfigEntry<bool> BossYagluthEnabled;
+        public static ConfigEntry<bool> BossQueenEnabled;
+        public static ConfigEntry<bool> BossFaderEnabled;
+        public static ConfigEntry<float> EikthyrRunStaminaReduction;
+        public static ConfigEntry<float> EikthyrJumpStaminaReduction;
+        public static ConfigEntry<float> EikthyrSwimStaminaReduction;
+        public static ConfigEntry<float> ElderHealthRegen;
+        public static ConfigEntry<float> ElderChopDamage;
+        public static ConfigEntry<float> ElderPickaxeDamage;
+        public static ConfigEntry<float> BonemassBlockStaminaReduction;
+        public static ConfigEntry<float> BonemassStaminaReturn;
+        public static ConfigEntry<float> BonemassBluntResistance;
+        public static ConfigEntry<float> BonemassSlashResistance;
+        public static ConfigEntry<float> BonemassPierceResistance;
+        public static ConfigEntry<float> ModerCarryWeight;
+        public static ConfigEntry<float> ModerMovementSpeed;
+        public static ConfigEntry<bool> ModerTailwind;
+        public static ConfigEntry<float> ModerFrostResistance;
+        public static ConfigEntry<float> YagluthFarmingSkill;
+        public static ConfigEntry<float> YagluthDamage;
+        public static ConfigEntry<float> YagluthLightningResistance;
+        public static ConfigEntry<float> QueenEitrRegen;
+        public static ConfigEntry<float> QueenSneakStaminaReduction;
+        public static ConfigEntry<float> QueenPoisonResistance;
+        public static ConfigEntry<float> FaderAdrenalineGain;
+        public static ConfigEntry<float> FaderStaggerReduction;
+        public static ConfigEntry<float> FaderFireResistance;
+        public static ConfigEntry<bool> HuntingGroundsEnabled;
+        public static ConfigEntry<float> HuntingSpawnInterval;
+        public static ConfigEntry<float> HuntingPlayerRange;
+        public static ConfigEntry<float> HuntingSpawnRadius;
+        public static ConfigEntry<int> HuntingDeerCap;
+        public static ConfigEntry<int> HuntingBoarCap;
+        public static ConfigEntry<int> HuntingNeckCap;
+        public static ConfigEntry<int> HuntingOtherCap;
+        public static ConfigEntry<bool> DigDeeperEnabled;
+        public static ConfigEntry<float> DigDepth;
+        public static ConfigEntry<float> RaiseHeight;
+        public static ConfigEntry<bool> NearbyStorageEnabled;
+        public static ConfigEntry<bool> BuildFromChestsEnabled;
+        public static ConfigEntry<bool> CraftFromChestsEnabled;
+        public static ConfigEntry<bool> ShowHaveNeedCounts;
+        public static ConfigEntry<bool> UseItemsFromChestsEnabled;
+        public static ConfigEntry<bool> AutoSortEnabled;
+        public static ConfigEntry<KeyboardShortcut> AutoSortHotkey;
+        public static ConfigEntry<float> StorageRadius;
+        public static ConfigEntry<bool> AutoCraftingEnabled;
+        public static ConfigEntry<bool> AutoCraftingAutoRefillLights;
+        public static ConfigEntry<float> AutoCraftingRange;
+        public static ConfigEntry<float> AutoCraftingInterval;
+        public static ConfigEntry<int> AutoCraftingStationsPerTick;
+        public static ConfigEntry<float> AutoCraftingContainerCacheSeconds;
+        public static ConfigEntry<bool> AutoCraftingLeaveOneInput;
+        public static ConfigEntry<bool> AutoCraftingDepositOutputs;
+        public static ConfigEntry<bool> AutoCraftingAutoPopCookingStations;
+        public static ConfigEntry<bool> AutoCraftingBetterBlastFurnaces;
+        public static ConfigEntry<float> AutoCraftingBlastFurnaceSeconds;
+        public static ConfigEntry<bool> AutoCraftingWoodChests;
+        public static ConfigEntry<bool> AutoCraftingReinforcedChests;
+        public static ConfigEntry<bool> AutoCraftingBlackMetalChests;
+        public static ConfigEntry<bool> AutoCraftingPersonalChests;
+        public static ConfigEntry<bool> AutoCraftingCartContainers;
+        public static ConfigEntry<bool> AutoCraftingShipContainers;
+        public static ConfigEntry<bool> AutoCraftingOtherContainers;
+        public static ConfigEntry<int> AutoCraftingKilnCharcoalTarget;
+        public static ConfigEntry<KilnWoodTypes> AutoCraftingKilnWoodTypes;
+
+        private void Awake()
+        {
+            Instance = this;
+            MasterEnabled = Config.Bind("00 - General", "Enabled", true, "Master switch for every HeimToolz feature.");
+            CarryWeightEnabled = Config.Bind("01 - Carry Weight", "Enabled", true, "Multiply the maximum carry weight.");
+            CarryWeightMultiplier = Config.Bind("01 - Carry Weight", "Multiplier", 1.5f, "Maximum carry weight multiplier.");
+            RegenerationEnabled = Config.Bind("02 - Regeneration", "Enabled", true, "Stamina, eitr and health regeneration tweaks.");
+            StaminaCostMultiplier = Config.Bind("02 - Regeneration", "Stamina Cost Multiplier", 0.5f, "Every stamina cost is multiplied by this; 0.5 halves it.");
+            StaminaRegenMultiplier = Config.Bind("02 - Regeneration", "Stamina Regen Multiplier", 2f, "Stamina regained per update is multiplied by this.");
+            StaminaRegenDelayMultiplier = Config.Bind("02 - Regeneration", "Stamina Regen Delay Multiplier", 0.5f, "The delay before stamina regenerates is multiplied by this.");
+            EitrRegenRate = Config.Bind("02 - Regeneration", "Eitr Regen Rate", 10f, "Eitr regeneration rate.");
+            HealthRegenDelayMultiplier = Config.Bind("02 - Regeneration", "Health Regen Delay Multiplier", 0.5f, "The time between food heals is multiplied by this (at least 0.1).");
+            HealthRegenMultiplier = Config.Bind("02 - Regeneration", "Health Regen Multiplier", 2f, "Every heal the player gets is multiplied by this.");
+            AutoConsumeExtraSlotsFood = Config.Bind("02 - Regeneration", "Auto Eat ExtraSlots Food", true, "Eat food from the ExtraSlots food slots when a food runs low.");
+            WaterEquipmentEnabled = Config.Bind("03 - Water Equipment", "Enabled", true, "Keep and equip gear while swimming.");
+            FastToolsEnabled = Config.Bind("04 - Fast Tools", "Enabled", true, "Faster building and removing.");
+            BuildStaminaMultiplier = Config.Bind("04 - Fast Tools", "Build Stamina Multiplier", 0.5f, "Build stamina cost multiplier.");
+            PlaceDelay = Config.Bind("04 - Fast Tools", "Place Delay", 0.1f, "Seconds between placements.");
+            RemoveDelay = Config.Bind("04 - Fast Tools", "Remove Delay", 0.1f, "Seconds between removals.");
+            SkipIntroEnabled = Config.Bind("05 - Skip Intro", "Enabled", true, "Skip the intro cinematic.");
+            FermenterEnabled = Config.Bind("06 - Fermenter", "Enabled", true, "Fermenter tweaks.");
+            FermenterMinutes = Config.Bind("06 - Fermenter", "Minutes", 3f, "Fermenting time in minutes.");
+            FermenterShowProgress = Config.Bind("06 - Fermenter", "Show Progress", true, "Show fermenting progress in the hover text.");
+            FermenterNoCover = Config.Bind("06 - Fermenter", "No Cover Needed", true, "Ferment without a roof.");
+            BuildSpaceEnabled = Config.Bind("07 - Build Space", "Enabled", true, "Larger workbench build radius.");
+            BuildRadiusMultiplier = Config.Bind("07 - Build Space", "Radius Multiplier", 1.5f, "Workbench build radius multiplier.");
+            NoRainDamageEnabled = Config.Bind("08 - No Rain Damage", "Enabled", true, "Building pieces take no rain damage.");
+            BeehiveEnabled = Config.Bind("09 - Beehive", "Enabled", true, "Beehive production settings.");
+            HoneyProductionSeconds = Config.Bind("09 - Beehive", "Honey Production Seconds", 1200f, "Seconds per honey.");
+            MaximumHoney = Config.Bind("09 - Beehive", "Maximum Honey", 4, "Honey a hive holds.");
+            FasterBoatsEnabled = Config.Bind("10 - Vehicles", "Faster Boats", true, "Stronger sail and rudder.");
+            BoatWindMultiplier = Config.Bind("10 - Vehicles", "Boat Wind Multiplier", 2f, "Sail force multiplier.");
+            BoatRudderMultiplier = Config.Bind("10 - Vehicles", "Boat Rudder Multiplier", 2f, "Backward force multiplier.");
+            QuickCartEnabled = Config.Bind("10 - Vehicles", "Quick Cart", true, "Attach to carts from farther away.");
+            QuickCartOutOfPlace = Config.Bind("10 - Vehicles", "Quick Cart Out Of Place", true, "Attach without standing at the cart's handles.");
+            QuickCartDistance = Config.Bind("10 - Vehicles", "Quick Cart Distance", 3f, "Attach distance in meters.");
+            PathfinderEnabled = Config.Bind("11 - Pathfinder", "Enabled", true, "Larger map exploration radius.");
+            PathfinderDisableInDungeons = Config.Bind("11 - Pathfinder", "Disable In Dungeons", true, "No exploration inside dungeons.");
+            BossPowersEnabled = Config.Bind("12 - Boss Powers", "Enabled", true, "Permanent boss powers.");
+            BossPowersRequireDefeat = Config.Bind("12 - Boss Powers", "Require Defeat", true, "A power needs its boss defeated in this world.");
+            BossEikthyrEnabled = Config.Bind("12 - Boss Powers", "Eikthyr", true, "Eikthyr's power.");
+            BossElderEnabled = Config.Bind("12 - Boss Powers", "Elder", true, "The Elder's power.");
+            BossBonemassEnabled = Config.Bind("12 - Boss Powers", "Bonemass", true, "Bonemass's power.");
+            BossModerEnabled = Config.Bind("12 - Boss Powers", "Moder", true, "Moder's power.");
+            BossYagluthEnabled = Config.Bind("12 - Boss Powers", "Yagluth", true, "Yagluth's power.");
+            BossQueenEnabled = Config.Bind("12 - Boss Powers", "Queen", true, "The Queen's power.");
+            BossFaderEnabled = Config.Bind("12 - Boss Powers", "Fader", true, "Fader's power.");
+            EikthyrRunStaminaReduction = Config.Bind("12 - Boss Powers", "Eikthyr Run Stamina Reduction", 60f, "Percent.");
+            EikthyrJumpStaminaReduction = Config.Bind("12 - Boss Powers", "Eikthyr Jump Stamina Reduction", 60f, "Percent.");
+            EikthyrSwimStaminaReduction = Config.Bind("12 - Boss Powers", "Eikthyr Swim Stamina Reduction", 60f, "Percent.");
+            ElderHealthRegen = Config.Bind("12 - Boss Powers", "Elder Health Regen", 30f, "Percent.");
+            ElderChopDamage = Config.Bind("12 - Boss Powers", "Elder Chop Damage", 50f, "Percent added to chop damage.");
+            ElderPickaxeDamage = Config.Bind("12 - Boss Powers", "Elder Pickaxe Damage", 50f, "Percent added to pickaxe damage.");
+            BonemassBlockStaminaReduction = Config.Bind("12 - Boss Powers", "Bonemass Block Stamina Reduction", 100f, "Percent.");
+            BonemassStaminaReturn = Config.Bind("12 - Boss Powers", "Bonemass Stamina Return", 5f, "Stamina back on each block.");
+            BonemassBluntResistance = Config.Bind("12 - Boss Powers", "Bonemass Blunt Resistance", 25f, "Percent.");
+            BonemassSlashResistance = Config.Bind("12 - Boss Powers", "Bonemass Slash Resistance", 25f, "Percent.");
+            BonemassPierceResistance = Config.Bind("12 - Boss Powers", "Bonemass Pierce Resistance", 25f, "Percent.");
+            ModerCarryWeight = Config.Bind("12 - Boss Powers", "Moder Carry Weight", 300f, "Added carry weight.");
+            ModerMovementSpeed = Config.Bind("12 - Boss Powers", "Moder Movement Speed", 10f, "Percent.");
+            ModerTailwind = Config.Bind("12 - Boss Powers", "Moder Tailwind", true, "Wind always from behind while aboard.");
+            ModerFrostResistance = Config.Bind("12 - Boss Powers", "Moder Frost Resistance", 50f, "Percent.");
+            YagluthFarmingSkill = Config.Bind("12 - Boss Powers", "Yagluth Farming Skill", 25f, "Added Farming levels.");
+            YagluthDamage = Config.Bind("12 - Boss Powers", "Yagluth Damage", 10f, "Percent added to the player's damage.");
+            YagluthLightningResistance = Config.Bind("12 - Boss Powers", "Yagluth Lightning Resistance", 50f, "Percent.");
+            QueenEitrRegen = Config.Bind("12 - Boss Powers", "Queen Eitr Regen", 100f, "Percent.");
+            QueenSneakStaminaReduction = Config.Bind("12 - Boss Powers", "Queen Sneak Stamina Reduction", 100f, "Percent.");
+            QueenPoisonResistance = Config.Bind("12 - Boss Powers", "Queen Poison Resistance", 50f, "Percent.");
+            FaderAdrenalineGain = Config.Bind("12 - Boss Powers", "Fader Adrenaline Gain", 100f, "Percent.");
+            FaderStaggerReduction = Config.Bind("12 - Boss Powers", "Fader Stagger Reduction", 50f, "Percent.");
+            FaderFireResistance = Config.Bind("12 - Boss Powers", "Fader Fire Resistance", 50f, "Percent.");
+            HuntingGroundsEnabled = Config.Bind("13 - Hunting Grounds", "Enabled", true, "Buildable animal spawners.");
+            HuntingSpawnInterval = Config.Bind("13 - Hunting Grounds", "Spawn Interval", 60f, "Seconds between spawns (at least 5).");
+            HuntingPlayerRange = Config.Bind("13 - Hunting Grounds", "Player Range", 60f, "Markers spawn while the player is this close.");
+            HuntingSpawnRadius = Config.Bind("13 - Hunting Grounds", "Spawn Radius", 20f, "Animals appear within this many meters.");
+            HuntingDeerCap = Config.Bind("13 - Hunting Grounds", "Deer Cap", 3, "Deer kept around a marker.");
+            HuntingBoarCap = Config.Bind("13 - Hunting Grounds", "Boar Cap", 3, "Boars kept around a marker.");
+            HuntingNeckCap = Config.Bind("13 - Hunting Grounds", "Neck Cap", 3, "Necks kept around a marker.");
+            HuntingOtherCap = Config.Bind("13 - Hunting Grounds", "Other Cap", 2, "Other animals kept around a marker.");
+            DigDeeperEnabled = Config.Bind("14 - Dig Deeper", "Enabled", true, "Terrain tools and deeper digging.");
+            DigDepth = Config.Bind("14 - Dig Deeper", "Dig Depth", 8f, "Meters below the original ground.");
+            RaiseHeight = Config.Bind("14 - Dig Deeper", "Raise Height", 8f, "Meters above the original ground.");
+            NearbyStorageEnabled = Config.Bind("17 - Nearby Storage", "Enabled", true, "Use nearby chests.");
+            BuildFromChestsEnabled = Config.Bind("17 - Nearby Storage", "Build From Chests", true, "Building uses nearby chests.");
+            CraftFromChestsEnabled = Config.Bind("17 - Nearby Storage", "Craft From Chests", true, "Crafting uses nearby chests.");
+            ShowHaveNeedCounts = Config.Bind("17 - Nearby Storage", "Show Have/Need Counts", true, "Requirement text counts nearby chests.");
+            UseItemsFromChestsEnabled = Config.Bind("17 - Nearby Storage", "Use Items From Chests", true, "Smelters and fires take fuel from nearby chests.");
+            AutoSortEnabled = Config.Bind("17 - Nearby Storage", "Auto Sort", true, "Move backpack items into chests that already hold them.");
+            AutoSortHotkey = Config.Bind("17 - Nearby Storage", "Auto Sort Hotkey", new KeyboardShortcut(KeyCode.F6), "Key that runs Auto Sort.");
+            StorageRadius = Config.Bind("17 - Nearby Storage", "Storage Radius", 20f, "Meters.");
+            AutoCraftingEnabled = Config.Bind("18 - AutoCrafting", "Enabled", true, "Feed stations from nearby chests.");
+            AutoCraftingAutoRefillLights = Config.Bind("18 - AutoCrafting", "Auto Refill Lights", true, "Refuel fires, torches and lamps.");
+            AutoCraftingRange = Config.Bind("18 - AutoCrafting", "Range", 20f, "Container range in meters.");
+            AutoCraftingInterval = Config.Bind("18 - AutoCrafting", "Interval", 2f, "Seconds between refill passes.");
+            AutoCraftingStationsPerTick = Config.Bind("18 - AutoCrafting", "Stations Per Tick", 20, "Stations serviced per pass.");
+            AutoCraftingContainerCacheSeconds = Config.Bind("18 - AutoCrafting", "Container Cache Seconds", 5f, "Seconds a station keeps its chest list.");
+            AutoCraftingLeaveOneInput = Config.Bind("18 - AutoCrafting", "Leave One Input", true, "Keep one of each input in the chest.");
+            AutoCraftingDepositOutputs = Config.Bind("18 - AutoCrafting", "Deposit Outputs", true, "Put outputs into chests that already hold them.");
+            AutoCraftingAutoPopCookingStations = Config.Bind("18 - AutoCrafting", "Auto Pop Cooking Stations", true, "Take done food off cooking stations.");
+            AutoCraftingBetterBlastFurnaces = Config.Bind("18 - AutoCrafting", "Better Blast Furnaces", true, "Blast furnaces smelt every ore.");
+            AutoCraftingBlastFurnaceSeconds = Config.Bind("18 - AutoCrafting", "Blast Furnace Seconds", 2.5f, "Seconds per product (at least 0.1).");
+            AutoCraftingWoodChests = Config.Bind("18 - AutoCrafting", "Wood Chests", true, "Use wood chests.");
+            AutoCraftingReinforcedChests = Config.Bind("18 - AutoCrafting", "Reinforced Chests", true, "Use reinforced chests.");
+            AutoCraftingBlackMetalChests = Config.Bind("18 - AutoCrafting", "Black Metal Chests", true, "Use black metal chests.");
+            AutoCraftingPersonalChests = Config.Bind("18 - AutoCrafting", "Personal Chests", true, "Use personal chests.");
+            AutoCraftingCartContainers = Config.Bind("18 - AutoCrafting", "Cart Storage", true, "Use carts.");
+            AutoCraftingShipContainers = Config.Bind("18 - AutoCrafting", "Ship Storage", true, "Use ships.");
+            AutoCraftingOtherContainers = Config.Bind("18 - AutoCrafting", "Other Containers", true, "Use other or modded containers.");
+            AutoCraftingKilnCharcoalTarget = Config.Bind("18 - AutoCrafting", "Kiln Charcoal Target", 0, "Stop feeding kilns at this much charcoal nearby; 0 never stops.");
+            AutoCraftingKilnWoodTypes = Config.Bind("18 - AutoCrafting", "Kiln Wood Types", KilnWoodTypes.Wood | KilnWoodTypes.CoreWood | KilnWoodTypes.FineWood | KilnWoodTypes.YggdrasilWood, "Woods kilns may burn.");
+        }
+
+        private void Update()
+        {
+            HuntingGrounds.EnsureRegistered();
+            HuntingGrounds.Tick();
+            AutoCrafting.RefreshExistingWorldObjects();
+            AutoCrafting.Tick();
+            RegenerationFoodSlots.TryAutoConsume(Player.m_localPlayer);
+            if (AutoSortHotkey.Value.IsDown()) NearbyStorage.AutoSort(Player.m_localPlayer);
+        }
+
+        public static bool On(ConfigEntry<bool> x)
+        {
+            return Instance != null && MasterEnabled.Value && x.Value;
+        }
+
+        public static bool IsBossPowerAvailable(ConfigEntry<bool> bossEnabled, string globalKey)
+        {
+            if (!On(BossPowersEnabled) || !bossEnabled.Value) return false;
+            if (!BossPowersRequireDefeat.Value) return true;
+            return ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(globalKey);
+        }
+
+        public static bool ModerMovementBonusActive(Player player)
+        {
+            return player != null && player == Player.m_localPlayer && IsBossPowerAvailable(BossModerEnabled, "defeated_dragon");
+        }
+
+        public static float ComputeExploreRadius(Player player)
+        {
+            ConfigEntry<float> multiplier = HeimToolzUnified.RuntimeHost.SimplePathfinderMultiplier;
+            return 100f * (multiplier != null ? Mathf.Max(0f, multiplier.Value) : 1f);
+        }
+    }
+
+    /// <summary>
+    /// The two helpers BossFarmingSkillPatch calls.
+    /// </summary>
+    internal static class BossPowerRuntime
+    {
+        internal static bool IsLocalSkills(Skills skills)
+        {
+            return skills != null && Player.m_localPlayer != null && Player.m_localPlayer.GetSkills() == skills;
+        }
+
+        internal static bool ArgIsFarming(object[] args)
+        {
+            if (args == null) return false;
+            foreach (object arg in args)
+                if (arg is Skills.SkillType && (Skills.SkillType)arg == Skills.SkillType.Farming) return true;
+            return false;
+        }
+    }
+
     [HarmonyPatch]
     internal static class NearbyStorageBuildActionContextPatch
     {

@@ -168,7 +168,7 @@ namespace HeimToolz
         /// Counts only this inventory. If the filtered count throws, it retries with any quality
         /// and world-level matching on. Returns 0 for a null inventory or an empty name.
         /// </summary>
-        internal static int CountRaw(Inventory inventory, string name, int quality, bool matchWorldLevel)
+        internal static int CountRaw(Inventory inventory, string name, int quality = -1, bool matchWorldLevel = true)
         {
             if (inventory == null || string.IsNullOrEmpty(name)) return 0;
             try
@@ -231,7 +231,7 @@ namespace HeimToolz
         /// Removes up to amount, clamped to what is present. True when there is nothing to do (null
         /// inventory or amount &lt;= 0). False when none is present or both removal attempts fail.
         /// </summary>
-        internal static bool RemoveItems(Inventory inventory, string name, int amount, int quality, bool matchWorldLevel)
+        internal static bool RemoveItems(Inventory inventory, string name, int amount, int quality = -1, bool matchWorldLevel = true)
         {
             if (inventory == null || amount <= 0) return true;
             int available = CountRaw(inventory, name, quality, matchWorldLevel);

@@ -27,7 +27,7 @@ namespace HeimToolzUnified
         public const string CorePluginGuid = "HeimToolz.Valheim";
         public const string RuntimeVersion = "1.0.7";
         /// <summary>
-        /// This id differs from the core's Harmony id, so UnpatchSelf in OnDestroy removes only
+        /// This id differs from the core's Harmony id, so UnpatchAll(Id) in OnDestroy removes only
         /// patches made here, including the boss runtime skip prefixes.
         /// </summary>
         private const string PatchHarmonyId = "HeimToolz.SingleAssembly.Runtime";
@@ -241,10 +241,11 @@ namespace HeimToolzUnified
         }
         private void PatchOwnHarmonyTypesSafely()
         {
-            // Only this assembly's classes marked HarmonyPatch are patched. Non-RemoteWiFi classes
+            // Only this assembly's classes marked HarmonyPatch are patched, less the original boss and
+            // Pathfinder classes that were just neutralized. Non-RemoteWiFi classes
             // go first, then RemoteWiFi ones, each ordered by ordinal name, so the startup order
             // is the same on every run.
-            List<Type> types = SafeGetTypes(Assembly.GetExecutingAssembly()).Where(type => type != null && type.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0).OrderBy(type => type.Name.StartsWith("RemoteWiFi", StringComparison.Ordinal) ? 1 : 0).ThenBy(type => type.Name, StringComparer.Ordinal).ToList();
+            List<Type> types = SafeGetTypes(Assembly.GetExecutingAssembly()).Where(type => type != null && type.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0 && !OriginalBossPatchTypes.Contains(type.Name) && !OriginalPathfinderPatchTypes.Contains(type.Name)).OrderBy(type => type.Name.StartsWith("RemoteWiFi", StringComparison.Ordinal) ? 1 : 0).ThenBy(type => type.Name, StringComparer.Ordinal).ToList();
             HashSet<string> installedRemote = new HashSet<string>(StringComparer.Ordinal); int core = 0, remote = 0;
             foreach (Type type in types)
             {
@@ -273,7 +274,7 @@ namespace HeimToolzUnified
             try { if (_remoteScanCoroutine != null) { StopCoroutine(_remoteScanCoroutine); _remoteScanCoroutine = null; } } catch { }
             ClearRemoteWiFiIndex(); try { TerrainToolsNative.Shutdown(); } catch { }
             try { if (_chestSortButtonObject != null) { Destroy(_chestSortButtonObject); _chestSortButtonObject = null; } } catch { }
-            if (HarmonyInstance != null) HarmonyInstance.UnpatchSelf(); Instance = null;
+            if (HarmonyInstance != null) HarmonyInstance.UnpatchAll(HarmonyInstance.Id); Instance = null;
         }
         /// <summary>
         /// Terrain tools tick every frame regardless of the master switch. With the master switch
@@ -1556,7 +1557,7 @@ namespace HeimToolzUnified
         /// <summary>
         /// Removes the core's listed boss patches, then puts a prefix that returns false on
         /// BossPowerRuntime's upkeep methods. A bool prefix returning false makes Harmony skip the
-        /// original body. Those prefixes use this host's Harmony id, so UnpatchSelf removes them.
+        /// original body. Those prefixes use this host's Harmony id, so UnpatchAll(Id) removes them.
         /// </summary>
         private void NeutralizeOriginalBossModule()
         {
