@@ -345,11 +345,12 @@ namespace HeimToolz
             int stationCount = StationStates.Count;
             if (stationCount > 0)
             {
-                // Between 1 and 20 stations per tick, continuing round-robin from where the last
+                // Between 1 and 20 stations per tick, and never more than are registered, so no
+                // station is visited twice in one tick, continuing round-robin from where the last
                 // tick stopped. For example, with 5 stations and a budget of 3, one tick visits 0,
                 // 1, 2 and the next visits 3, 4, 0. Stations skipped for lack of authority still
                 // use up budget.
-                int budget = Mathf.Clamp(HeimToolzPlugin.AutoCraftingStationsPerTick.Value, 1, 20);
+                int budget = Mathf.Clamp(HeimToolzPlugin.AutoCraftingStationsPerTick.Value, 1, Mathf.Min(20, stationCount));
                 for (int checkedCount = 0; checkedCount < budget && stationCount > 0; checkedCount++)
                 {
                     if (_nextStationIndex >= stationCount)

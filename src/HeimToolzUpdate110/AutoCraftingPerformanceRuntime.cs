@@ -208,8 +208,9 @@ namespace HeimToolzUpdate110
         }
 
         /// <summary>
-        /// Returns the first argument that is a Component of a recognised processing type. A null
-        /// array or no match returns null.
+        /// Returns the first argument that is, or (like the core's StationState) holds in its
+        /// Station field, a Component of a recognised processing type. A null array or no match
+        /// returns null.
         /// </summary>
         private static Component FindStationComponent(object[] args)
         {
@@ -220,7 +221,7 @@ namespace HeimToolzUpdate110
 
             for (var i = 0; i < args.Length; i++)
             {
-                var component = args[i] as Component;
+                var component = args[i] as Component ?? AccessTools.Field(args[i]?.GetType(), "Station")?.GetValue(args[i]) as Component;
 
                 if (component == null)
                 {

@@ -62,7 +62,7 @@ public class ZoneSystem : MonoBehaviour
         return new List<string>(m_globalKeys);
     }
 
-    // Top of the highest terrain collider (one on a Heightmap object or on the "terrain" layer) under the point,
+    // Top of the highest terrain under the point (a Heightmap's surface, or a collider on the "terrain" layer),
     // found by a ray cast straight down; m_groundHeight where there is none.
     public float GetGroundHeight(Vector3 p)
     {
@@ -75,9 +75,12 @@ public class ZoneSystem : MonoBehaviour
         {
             Collider collider = s_groundHits[i].collider;
             if (collider == null) continue;
-            bool terrain = collider.gameObject.layer == terrainLayer || collider.GetComponentInParent<Heightmap>() != null;
+            Heightmap heightmap = collider.GetComponentInParent<Heightmap>();
+            bool terrain = collider.gameObject.layer == terrainLayer || heightmap != null;
             if (!terrain) continue;
             float y = s_groundHits[i].point.y;
+            // A heightmap's collider is a box around its surface: the ground is the surface under the point.
+            if (heightmap != null && heightmap.GetWorldHeight(p, out float surface)) y = surface;
             if (!found || y > best)
             {
                 best = y;

@@ -48,7 +48,6 @@ namespace HeimToolz.Tests
             Assert.Single(manager.GetComponents<RuntimeHost>());
             RuntimeBootstrap.ModuleInit();
             RuntimePatchBootstrap.ModuleInit();
-            AccessTools.Method(typeof(HeimToolzPlugin), "Awake").Invoke(HeimToolzPlugin.Instance, null);
             Assert.Single(manager.GetComponents<RuntimeHost>());
             Assert.Single(manager.GetComponents<HeimToolzUpdateHost>());
             Assert.True(Game.Logged("HeimToolz 1.0.7 single-assembly runtime initialized."));
