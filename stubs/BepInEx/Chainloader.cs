@@ -18,11 +18,14 @@ namespace BepInEx.Bootstrap
         public static List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
         public static GameObject ManagerObject { get; private set; }
 
-        /// <summary>Sets the BepInEx folders under gameRoot and starts the disk log.</summary>
+        /// <summary>Sets the BepInEx folders under gameRoot, starts the disk log and forwards Unity's log to it.</summary>
         public static void Initialize(string gameRoot)
         {
             Paths.SetPaths(gameRoot);
             Logger.Listeners.Add(new DiskLogListener(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")));
+            ManualLogSource unityLog = Logger.CreateLogSource("Unity Log");
+            Application.logMessageReceived += (text, stackTrace, type) =>
+                unityLog.Log(type == LogType.Warning ? LogLevel.Warning : type == LogType.Log ? LogLevel.Info : LogLevel.Error, text);
         }
 
         /// <summary>Loads every plug-in in BepInEx/plugins, in the order BepInEx would add them.</summary>

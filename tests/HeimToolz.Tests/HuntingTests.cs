@@ -225,13 +225,9 @@ namespace HeimToolz.Tests
                 Assert.Null(barrel.GetComponent<HuntingGroundSpawner>());
 
                 w.Scene.m_namedPrefabs.Remove("piece_chest_wood".GetStableHashCode());
-                var warnings = new List<string>();
-                Application.LogCallback listen = (text, stack, type) => warnings.Add(text);
-                Application.logMessageReceived += listen;
-                try { player.PlacePiece(DeerTemplate(), new Vector3(10f, 0f, 0f), Quaternion.identity, false, false); }
-                finally { Application.logMessageReceived -= listen; }
+                player.PlacePiece(DeerTemplate(), new Vector3(10f, 0f, 0f), Quaternion.identity, false, false);
                 Assert.Equal("heim_hunting_deer_spawner(Clone)", w.Track(player.m_lastPlacedObject).name);
-                Assert.Contains("HeimToolz Hunting Grounds: native chest prefab was not found.", warnings);
+                Assert.True(Game.Logged("HeimToolz Hunting Grounds: native chest prefab was not found."));
             }
         }
 
