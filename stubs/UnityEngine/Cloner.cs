@@ -42,7 +42,6 @@ namespace UnityEngine
             if (copy is ScriptableObject)
             {
                 Messages.Send(copy, "Awake");
-                Messages.Send(copy, "OnEnable");
             }
 
             return copy;
@@ -91,7 +90,6 @@ namespace UnityEngine
             var go = new GameObject(source.m_name, source.m_transform is RectTransform, false);
             go.m_activeSelf = source.m_activeSelf;
             go.m_layer = source.m_layer;
-            go.m_tag = source.m_tag;
             go.hideFlags = source.hideFlags;
             map[source] = go;
             map[source.m_transform] = go.m_transform;
@@ -167,13 +165,9 @@ namespace UnityEngine
                     continue;
                 }
 
-                if (!engine)
+                if (!engine && (!f.IsPublic || f.IsInitOnly))
                 {
-                    bool marked = f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false);
-                    if ((!f.IsPublic && !marked) || f.IsInitOnly)
-                    {
-                        continue;
-                    }
+                    continue;
                 }
 
                 if (IsSerializable(f.FieldType))

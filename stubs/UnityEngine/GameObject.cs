@@ -1,5 +1,5 @@
 // Stand-in for part of the Unity engine (GameObject, Component, Behaviour, MonoBehaviour: components, activation and the
-// Awake/OnEnable/OnDisable/OnDestroy messages), written for HeimToolz's tests; not Unity's code.
+// Awake/OnDestroy messages), written for HeimToolz's tests; not Unity's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,9 +13,7 @@ namespace UnityEngine
         Sphere = 0,
         Capsule = 1,
         Cylinder = 2,
-        Cube = 3,
-        Plane = 4,
-        Quad = 5
+        Cube = 3
     }
 
     public sealed class GameObject : Object
@@ -24,13 +22,8 @@ namespace UnityEngine
         internal Transform m_transform;
         internal bool m_activeSelf = true;
         internal int m_layer;
-        internal string m_tag = "Untagged";
         internal bool m_isAsset;
         internal bool m_dontDestroyOnLoad;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name) : this(name, false, false)
         {
@@ -102,31 +95,7 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            GameObject[] all = FindGameObjectsWithTag(tag);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var result = new List<GameObject>();
-            foreach (GameObject go in LiveOfType<GameObject>())
-            {
-                if (go.m_tag == tag && go.IsInScene && go.activeInHierarchy)
-                {
-                    result.Add(go);
-                }
-            }
-
-            return result.ToArray();
-        }
-
         public Transform transform => m_transform;
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_activeSelf;
 
@@ -160,14 +129,6 @@ namespace UnityEngine
                 m_layer = value;
             }
         }
-
-        public string tag
-        {
-            get => m_tag;
-            set => m_tag = string.IsNullOrEmpty(value) ? "Untagged" : value;
-        }
-
-        public bool CompareTag(string tag) => m_tag == tag;
 
         public Scene scene
         {
@@ -212,7 +173,7 @@ namespace UnityEngine
             RefreshActivation();
         }
 
-        // Sends Awake/OnEnable to components that have become live and OnDisable to those that no longer are,
+        // Sends Awake to components that have become live and stops the coroutines of those that no longer are,
         // parents before children, components in order.
         internal void RefreshActivation()
         {
@@ -275,10 +236,9 @@ namespace UnityEngine
             {
                 foreach (Component c in go.m_components.ToArray())
                 {
-                    c.SendDisable();
                     if (c is MonoBehaviour behaviour)
                     {
-                        EngineLoop.StopCoroutines(behaviour, null);
+                        EngineLoop.StopCoroutines(behaviour);
                     }
                 }
             }
@@ -357,18 +317,6 @@ namespace UnityEngine
             return list.Count > 0 ? list[0] : null;
         }
 
-        internal void CollectInParents(Type type, bool includeInactive, IList results)
-        {
-            for (Transform t = m_transform; t is not null; t = t.m_parent)
-            {
-                GameObject go = t.m_gameObject;
-                if (go is not null && (includeInactive || go.activeInHierarchy))
-                {
-                    go.CollectComponents(type, results);
-                }
-            }
-        }
-
         internal Component FindInParents(Type type, bool includeInactive)
         {
             for (Transform t = m_transform; t is not null; t = t.m_parent)
@@ -398,30 +346,7 @@ namespace UnityEngine
             return result;
         }
 
-        internal static void Fill<T>(List<Component> list, List<T> results)
-        {
-            results.Clear();
-            foreach (Component c in list)
-            {
-                results.Add((T)(object)c);
-            }
-        }
-
         public T GetComponent<T>() => (T)(object)FindComponent(typeof(T));
-
-        public Component GetComponent(Type type) => FindComponent(type);
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = FindComponent(type);
-            return component is not null;
-        }
 
         public T[] GetComponents<T>()
         {
@@ -430,29 +355,7 @@ namespace UnityEngine
             return Cast<T>(list);
         }
 
-        public void GetComponents<T>(List<T> results)
-        {
-            var list = new List<Component>();
-            CollectComponents(typeof(T), list);
-            Fill(list, results);
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            CollectComponents(type, list);
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)FindInChildren(typeof(T), includeInactive);
-
-        public Component GetComponentInChildren(Type type) => FindInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive) => FindInChildren(type, includeInactive);
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -461,47 +364,7 @@ namespace UnityEngine
             return Cast<T>(list);
         }
 
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            var list = new List<Component>();
-            CollectInChildren(typeof(T), includeInactive, list);
-            Fill(list, results);
-        }
-
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            var list = new List<Component>();
-            CollectInChildren(type, includeInactive, list);
-            return list.ToArray();
-        }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)FindInParents(typeof(T), includeInactive);
-
-        public Component GetComponentInParent(Type type) => FindInParents(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive) => FindInParents(type, includeInactive);
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<Component>();
-            CollectInParents(typeof(T), includeInactive, list);
-            return Cast<T>(list);
-        }
-
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectInParents(type, includeInactive, list);
-            return list.ToArray();
-        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -535,26 +398,12 @@ namespace UnityEngine
                 return null;
             }
 
-            if (componentType.IsDefined(typeof(DisallowMultipleComponent), true))
-            {
-                foreach (Component existing in m_components)
-                {
-                    if (!existing.m_destroyed && existing.GetType() == componentType)
-                    {
-                        Debug.LogError("Can't add component '" + componentType.Name + "' to " + m_name + " because such a component is already added to the game object!");
-                        return null;
-                    }
-                }
-            }
-
             foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type required in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
+                Type required = require.m_Type0;
+                if (required != null && !required.IsAbstract && FindComponent(required) is null)
                 {
-                    if (required != null && !required.IsAbstract && FindComponent(required) is null)
-                    {
-                        AddComponent(required);
-                    }
+                    AddComponent(required);
                 }
             }
 
@@ -609,7 +458,6 @@ namespace UnityEngine
         internal GameObject m_gameObject;
         internal bool m_awoken;
         internal bool m_started;
-        internal bool m_enableSent;
 
         public Component()
         {
@@ -647,20 +495,6 @@ namespace UnityEngine
 
         public Transform transform => m_gameObject?.m_transform;
 
-        public string tag
-        {
-            get => m_gameObject?.tag;
-            set
-            {
-                if (m_gameObject is not null)
-                {
-                    m_gameObject.tag = value;
-                }
-            }
-        }
-
-        public bool CompareTag(string tag) => m_gameObject is not null && m_gameObject.CompareTag(tag);
-
         internal bool IsEnabledForMessages => !(this is Behaviour b) || b.m_enabled;
 
         internal void Activate()
@@ -670,39 +504,22 @@ namespace UnityEngine
                 m_awoken = true;
                 Messages.Send(this, "Awake");
             }
-
-            if (!m_destroyed && !m_enableSent && IsEnabledForMessages && m_gameObject is not null && m_gameObject.IsLive)
-            {
-                m_enableSent = true;
-                Messages.Send(this, "OnEnable");
-            }
         }
 
         internal void Deactivate()
         {
-            SendDisable();
             if (this is MonoBehaviour behaviour)
             {
-                EngineLoop.StopCoroutines(behaviour, null);
-            }
-        }
-
-        internal void SendDisable()
-        {
-            if (m_enableSent)
-            {
-                m_enableSent = false;
-                Messages.Send(this, "OnDisable");
+                EngineLoop.StopCoroutines(behaviour);
             }
         }
 
         internal void DestroyComponent()
         {
             m_destroying = true;
-            SendDisable();
             if (this is MonoBehaviour behaviour)
             {
-                EngineLoop.StopCoroutines(behaviour, null);
+                EngineLoop.StopCoroutines(behaviour);
             }
 
             if (m_awoken)
@@ -716,47 +533,17 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_gameObject is null ? default : m_gameObject.GetComponent<T>();
 
-        public Component GetComponent(Type type) => m_gameObject?.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => m_gameObject is null ? new T[0] : m_gameObject.GetComponents<T>();
-
-        public void GetComponents<T>(List<T> results) => m_gameObject?.GetComponents(results);
-
-        public Component[] GetComponents(Type type) => m_gameObject is null ? new Component[0] : m_gameObject.GetComponents(type);
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject is null ? default : m_gameObject.GetComponentInChildren<T>(includeInactive);
 
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_gameObject?.GetComponentInChildren(type, includeInactive);
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject is null ? new T[0] : m_gameObject.GetComponentsInChildren<T>(includeInactive);
-
-        public void GetComponentsInChildren<T>(List<T> results) => m_gameObject?.GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject?.GetComponentsInChildren(includeInactive, results);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_gameObject is null ? new Component[0] : m_gameObject.GetComponentsInChildren(type, includeInactive);
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject is null ? default : m_gameObject.GetComponentInParent<T>(includeInactive);
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => m_gameObject?.GetComponentInParent(type, includeInactive);
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_gameObject is null ? new T[0] : m_gameObject.GetComponentsInParent<T>(includeInactive);
-
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => m_gameObject is null ? new Component[0] : m_gameObject.GetComponentsInParent(type, includeInactive);
     }
 
     public class Behaviour : Component
@@ -766,32 +553,8 @@ namespace UnityEngine
         public bool enabled
         {
             get => m_enabled;
-            set
-            {
-                if (m_enabled == value)
-                {
-                    return;
-                }
-
-                m_enabled = value;
-                if (m_destroyed || !m_awoken || m_gameObject is null || !m_gameObject.IsLive)
-                {
-                    return;
-                }
-
-                if (value && !m_enableSent)
-                {
-                    m_enableSent = true;
-                    Messages.Send(this, "OnEnable");
-                }
-                else if (!value)
-                {
-                    SendDisable();
-                }
-            }
+            set => m_enabled = value;
         }
-
-        public bool isActiveAndEnabled => m_enabled && m_gameObject is not null && m_gameObject.IsLive;
     }
 
     public class MonoBehaviour : Behaviour
@@ -823,17 +586,5 @@ namespace UnityEngine
                 routine.Stop();
             }
         }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (routine != null)
-            {
-                EngineLoop.StopCoroutines(this, routine);
-            }
-        }
-
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, null);
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

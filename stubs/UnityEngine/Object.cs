@@ -1,7 +1,7 @@
 // Stand-in for part of the Unity engine (UnityEngine.Object with its registry of live objects, Destroy, Instantiate,
-// Find queries; ScriptableObject, Resources, attributes and small enums), written for HeimToolz's tests; not Unity's code.
+// Find queries; ScriptableObject, Resources, the RequireComponent attribute and small enums), written for HeimToolz's
+// tests; not Unity's code.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -11,14 +11,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -151,21 +143,7 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => DestroyNow(obj);
 
-        public static void Destroy(Object obj, float t)
-        {
-            if (t <= 0f)
-            {
-                DestroyNow(obj);
-            }
-            else if (obj is not null && !obj.m_destroyed)
-            {
-                EngineLoop.ScheduleDestroy(obj, Time.time + t);
-            }
-        }
-
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         internal static void DestroyNow(Object obj)
         {
@@ -189,7 +167,6 @@ namespace UnityEngine
                     obj.m_destroying = true;
                     if (obj is ScriptableObject)
                     {
-                        Messages.Send(obj, "OnDisable");
                         Messages.Send(obj, "OnDestroy");
                     }
 
@@ -219,21 +196,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Instantiate(original, null, false, true, position, rotation);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, false, true, position, rotation);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, false, false, default, default);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Instantiate(original, parent, worldPositionStays, false, default, default);
-
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, false, default, default);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Instantiate(original, null, false, true, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Instantiate(original, parent, false, true, position, rotation);
-
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, false, default, default);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Instantiate(original, parent, instantiateInWorldSpace, false, default, default);
 
         // Scene queries: live objects; GameObjects and Components only when in the scene (and active unless asked).
         internal static List<Object> FindAll(Type type, bool includeInactive, bool includeAssets)
@@ -284,24 +247,6 @@ namespace UnityEngine
 
         public static Object[] FindObjectsOfType(Type type) => FindAll(type, false, false).ToArray();
 
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => FindAll(type, includeInactive, false).ToArray();
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            List<Object> all = FindAll(typeof(T), includeInactive, false);
-            return all.Count > 0 ? (T)all[0] : null;
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            List<Object> all = FindAll(type, false, false);
-            return all.Count > 0 ? all[0] : null;
-        }
-
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
             List<Object> all = FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include, false);
@@ -312,10 +257,6 @@ namespace UnityEngine
 
             return ToArray<T>(all);
         }
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
     }
 
     public class ScriptableObject : Object
@@ -346,7 +287,6 @@ namespace UnityEngine
             }
 
             Messages.Send(so, "Awake");
-            Messages.Send(so, "OnEnable");
             return so;
         }
     }
@@ -354,19 +294,15 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.ToArray<T>(Object.FindAll(typeof(T), true, true));
-
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindAll(type, true, true).ToArray();
     }
 
     public class UnityException : Exception
     {
-        public UnityException() { }
         public UnityException(string message) : base(message) { }
     }
 
     public class MissingReferenceException : Exception
     {
-        public MissingReferenceException() { }
         public MissingReferenceException(string message) : base(message) { }
     }
 
@@ -414,11 +350,7 @@ namespace UnityEngine
 
             try
             {
-                object result = method.Invoke(target, null);
-                if (result is IEnumerator routine && target is MonoBehaviour behaviour && name == "Start")
-                {
-                    behaviour.StartCoroutine(routine);
-                }
+                method.Invoke(target, null);
             }
             catch (TargetInvocationException e)
             {
@@ -431,92 +363,11 @@ namespace UnityEngine
         }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeReference : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute
-    {
-    }
-
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
 
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public sealed class DisallowMultipleComponent : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public sealed class AddComponentMenu : Attribute
-    {
-        public AddComponentMenu(string menuName) { componentMenu = menuName; }
-        public string componentMenu { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public sealed class ExecuteInEditMode : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public abstract class PropertyAttribute : Attribute
-    {
-        public int order { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
-    public class HeaderAttribute : PropertyAttribute
-    {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public sealed class RangeAttribute : PropertyAttribute
-    {
-        public readonly float min;
-        public readonly float max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public class TooltipAttribute : PropertyAttribute
-    {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
-    public class SpaceAttribute : PropertyAttribute
-    {
-        public readonly float height;
-        public SpaceAttribute() { height = 8f; }
-        public SpaceAttribute(float height) { this.height = height; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public class TextAreaAttribute : PropertyAttribute
-    {
-        public readonly int minLines;
-        public readonly int maxLines;
-        public TextAreaAttribute() { minLines = 3; maxLines = 3; }
-        public TextAreaAttribute(int minLines, int maxLines) { this.minLines = minLines; this.maxLines = maxLines; }
     }
 }

@@ -6,12 +6,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World = 0,
-        Self = 1
-    }
-
     public class Transform : Component, IEnumerable
     {
         internal Vector3 m_localPosition;
@@ -46,12 +40,6 @@ namespace UnityEngine
             set => m_localScale = value;
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => m_localRotation.eulerAngles;
-            set => m_localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 position
         {
             get => m_parent is null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
@@ -64,37 +52,13 @@ namespace UnityEngine
             set => m_localRotation = Quaternion.Normalize(m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value);
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
         public Vector3 lossyScale => m_parent is null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
 
-        public Vector3 right
-        {
-            get => rotation * Vector3.right;
-            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
-        }
+        public Vector3 up => rotation * Vector3.up;
 
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
-        }
-
-        public Transform parent
-        {
-            get => m_parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => m_parent;
 
         public Transform root
         {
@@ -114,56 +78,9 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
 
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
         public Vector3 InverseTransformPoint(Vector3 point) => DivideByScale(Quaternion.Inverse(rotation) * (point - position), lossyScale);
 
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
-
-        public Vector3 InverseTransformVector(Vector3 vector) => DivideByScale(Quaternion.Inverse(rotation) * vector, lossyScale);
-
         private static Vector3 DivideByScale(Vector3 v, Vector3 s) => new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            m_localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self)
-            {
-                localRotation = m_localRotation * q;
-            }
-            else
-            {
-                rotation = q * rotation;
-            }
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position);
-
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -210,16 +127,6 @@ namespace UnityEngine
             }
         }
 
-        public Transform GetChild(int index)
-        {
-            if (index < 0 || index >= m_children.Count)
-            {
-                throw new UnityException("Transform child out of bounds");
-            }
-
-            return m_children[index];
-        }
-
         public Transform Find(string n)
         {
             if (n == null)
@@ -262,31 +169,6 @@ namespace UnityEngine
             }
 
             return false;
-        }
-
-        public int GetSiblingIndex() => m_parent is null ? 0 : m_parent.m_children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent is null)
-            {
-                return;
-            }
-
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Mathf.Clamp(index, 0, m_parent.m_children.Count), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in m_children.ToArray())
-            {
-                child.SetParent(null, true);
-            }
         }
 
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();

@@ -7,7 +7,6 @@ public class CraftingStation : MonoBehaviour
 {
     public static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
 
-    public string m_name = "$piece_workbench";
     public float m_rangeBuild = 20f;
     public GameObject m_areaMarker;
     public bool m_upgrader;
@@ -21,11 +20,6 @@ public class CraftingStation : MonoBehaviour
     public void OnDestroy()
     {
         m_allStations.Remove(this);
-    }
-
-    public bool InBuildRange(Vector3 point)
-    {
-        return Vector3.Distance(transform.position, point) <= m_rangeBuild;
     }
 }
 

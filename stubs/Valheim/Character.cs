@@ -89,12 +89,6 @@ public class Character : MonoBehaviour
         return m_maxHealth;
     }
 
-    public void SetMaxHealth(float health)
-    {
-        m_maxHealth = health;
-        if (m_health > health) m_health = health;
-    }
-
     public void SetLevel(int level)
     {
         m_level = Mathf.Max(1, level);
@@ -146,11 +140,6 @@ public class Humanoid : Character
     public ItemDrop.ItemData GetRightItem()
     {
         return m_rightItem;
-    }
-
-    public ItemDrop.ItemData GetLeftItem()
-    {
-        return m_leftItem;
     }
 
     public ItemDrop.ItemData GetCurrentWeapon()

@@ -51,11 +51,6 @@ public class StatusEffect : ScriptableObject
     {
         m_time = 0f;
     }
-
-    public float GetRemaningTime()
-    {
-        return m_ttl > 0f ? Mathf.Max(0f, m_ttl - m_time) : 0f;
-    }
 }
 
 public class SE_Stats : StatusEffect
@@ -66,7 +61,6 @@ public class SE_Stats : StatusEffect
     public float m_sneakStaminaUseModifier;
     public float m_blockStaminaUseModifier;
     public float m_healthRegenMultiplier = 1f;
-    public float m_staminaRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
     public float m_addMaxCarryWeight;
     public float m_speedModifier;
@@ -130,11 +124,6 @@ public class SEMan
         return m_statusEffects;
     }
 
-    public void GetHUDStatusEffects(List<StatusEffect> effects)
-    {
-        effects.AddRange(m_statusEffects);
-    }
-
     // Advances every effect and drops the ones whose time ran out.
     public void Update(float dt)
     {
@@ -165,30 +154,9 @@ public class Skills : MonoBehaviour
     public enum SkillType
     {
         None,
-        Swords,
-        Knives,
-        Clubs,
-        Polearms,
-        Spears,
-        Blocking,
-        Axes,
-        Bows,
-        ElementalMagic,
-        BloodMagic,
-        Unarmed,
         Pickaxes,
-        WoodCutting,
         Crossbows,
-        Jump,
-        Sneak,
-        Run,
-        Swim,
-        Fishing,
-        Cooking,
-        Farming,
-        Crafting,
-        Ride,
-        All
+        Farming
     }
 
     public Dictionary<SkillType, float> m_skillLevels = new Dictionary<SkillType, float>();

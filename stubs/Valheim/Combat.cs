@@ -41,23 +41,11 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public Vector3 m_point;
-    public Vector3 m_dir;
-    public float m_pushForce;
-    public int m_toolTier;
-    public bool m_blockable = true;
-    public bool m_dodgeable = true;
-    public Skills.SkillType m_skill;
     public Character m_attacker;
 
     public Character GetAttacker()
     {
         return m_attacker;
-    }
-
-    public void SetAttacker(Character attacker)
-    {
-        m_attacker = attacker;
     }
 
     public float GetTotalDamage()
@@ -76,9 +64,7 @@ public class Attack
     public float m_attackStamina = 10f;
     public float m_reloadTime = 2f;
     public float m_blockReloadTime;
-    public bool m_requiresReload;
     public float m_launchAngle;
-    public float m_projectileVel = 10f;
     public float m_projectileAccuracy = 10f;
     public float m_projectileAccuracyMin = 20f;
     public GameObject m_attackProjectile;

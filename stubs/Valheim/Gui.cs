@@ -16,7 +16,6 @@ public class InventoryGui : MonoBehaviour
     public Container m_currentContainer;
     public ItemDrop.ItemData m_dragItem;
     public Inventory m_dragInventory;
-    public int m_dragAmount = 1;
     public Recipe m_selectedRecipe;
     public int m_craftAmount = 1;
     public bool m_visible;
@@ -69,11 +68,6 @@ public class InventoryGui : MonoBehaviour
             child.AddComponent<TextMeshProUGUI>();
         }
         return row;
-    }
-
-    public bool IsVisible()
-    {
-        return m_visible;
     }
 
     public bool IsContainerOpen()

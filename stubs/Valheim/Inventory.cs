@@ -23,15 +23,10 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() { return m_name; }
     public int GetWidth() { return m_width; }
-    public int GetHeight() { return m_height; }
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
     public int NrOfItems() { return m_inventory.Count; }
     public int GetEmptySlots() { return m_width * m_height - m_inventory.Count; }
-    public bool HaveEmptySlot() { return GetEmptySlots() > 0; }
-    public float GetTotalWeight() { return m_totalWeight; }
-    public bool ContainsItem(ItemDrop.ItemData item) { return item != null && m_inventory.Contains(item); }
 
     private static bool NameMatches(ItemDrop.ItemData item, string name)
     {

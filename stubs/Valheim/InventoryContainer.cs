@@ -9,7 +9,6 @@ public class Container : MonoBehaviour
     public enum PrivacySetting
     {
         Private,
-        Group,
         Public
     }
 
@@ -166,11 +165,4 @@ public class Container : MonoBehaviour
 
 public class TombStone : MonoBehaviour
 {
-    public string m_text = "$piece_tombstone";
-    public Container m_container;
-
-    private void Awake()
-    {
-        m_container = GetComponent<Container>();
-    }
 }

@@ -15,17 +15,11 @@ public struct Vector2i
         this.x = x;
         this.y = y;
     }
-
-    public override string ToString()
-    {
-        return "(" + x + ", " + y + ")";
-    }
 }
 
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
     public ZNetView m_nview;
 
     public class ItemData
@@ -34,24 +28,13 @@ public class ItemDrop : MonoBehaviour
         {
             None,
             Material,
-            Consumable,
-            OneHandedWeapon,
-            Bow,
             Shield,
             Helmet,
             Chest,
-            Ammo,
-            Customization,
             Legs,
-            Hands,
-            Trophy,
-            TwoHandedWeapon,
-            Torch,
-            Misc,
             Shoulder,
             Utility,
-            Tool,
-            AttachAtgeir
+            Tool
         }
 
         public SharedData m_shared = new SharedData();
@@ -72,24 +55,17 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
-            public bool m_teleportable = true;
-            public int m_variants;
             public float m_food;
             public float m_foodStamina;
-            public float m_foodEitr;
             public float m_foodBurnTime;
             public float m_foodRegen;
             public PieceTable m_buildPieces;
             public Skills.SkillType m_skillType;
             public HitData.DamageTypes m_damages;
-            public HitData.DamageTypes m_damagesPerLevel;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
         }
@@ -116,11 +92,6 @@ public class ItemDrop : MonoBehaviour
         public float GetWeight()
         {
             return m_shared.m_weight * m_stack;
-        }
-
-        public override string ToString()
-        {
-            return (m_shared != null ? m_shared.m_name : "?") + " x" + m_stack;
         }
     }
 
@@ -213,7 +184,6 @@ public class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     public List<GameObject> m_items = new List<GameObject>();
-    public List<Recipe> m_recipes = new List<Recipe>();
     public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
     public void Awake()
@@ -251,25 +221,6 @@ public class ObjectDB : MonoBehaviour
         foreach (GameObject candidate in m_items)
         {
             if (candidate != null && candidate.name.GetStableHashCode() == hash) return candidate;
-        }
-        return null;
-    }
-
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        foreach (StatusEffect effect in m_StatusEffects)
-        {
-            if (effect != null && effect.NameHash() == nameHash) return effect;
-        }
-        return null;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        if (item == null || item.m_shared == null) return null;
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
         }
         return null;
     }

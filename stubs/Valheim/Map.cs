@@ -45,8 +45,6 @@ public class Minimap : MonoBehaviour
 
 public class Hud : MonoBehaviour
 {
-    public static Hud instance;
-
     // Status-effect icon slots, one active per shown effect; new slots are cloned from the template.
     public List<RectTransform> m_statusEffects = new List<RectTransform>();
     public RectTransform m_statusEffectTemplate;
@@ -54,16 +52,6 @@ public class Hud : MonoBehaviour
     public float m_statusEffectSpacing = 55f;
     // Requirement rows of the build HUD; each has a "res_amount" child with a TMP_Text.
     public GameObject[] m_requirementItems = new GameObject[0];
-
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateStatusEffects(List<StatusEffect> statusEffects)
@@ -111,7 +99,6 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 

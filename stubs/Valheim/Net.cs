@@ -29,7 +29,6 @@ public static class StringExtensionMethods
 public static class ZDOVars
 {
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_cheated = "cheated".GetStableHashCode();
@@ -40,23 +39,15 @@ public static class ZDOVars
     public static readonly int s_startTime = "StartTime".GetStableHashCode();
     public static readonly int s_lastTime = "lastTime".GetStableHashCode();
     public static readonly int s_accTime = "accTime".GetStableHashCode();
-    public static readonly int s_bakeTimer = "bakeTimer".GetStableHashCode();
-    public static readonly int s_cookedTime = "cookedTime".GetStableHashCode();
     public static readonly int s_queued = "queued".GetStableHashCode();
-    public static readonly int s_spawnOre = "SpawnOre".GetStableHashCode();
-    public static readonly int s_spawnAmount = "SpawnAmount".GetStableHashCode();
     public static readonly int s_content = "Content".GetStableHashCode();
-    public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_ammo = "ammo".GetStableHashCode();
     public static readonly int s_ammoType = "ammoType".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_variant = "variant".GetStableHashCode();
     public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_pickedUp = "pickedUp".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_tcData = "TCData".GetStableHashCode();
-    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
 }
 
 public static class ZNet
@@ -66,11 +57,6 @@ public static class ZNet
     public static long GetUID()
     {
         return s_uid;
-    }
-
-    public static bool IsServer()
-    {
-        return true;
     }
 }
 
@@ -96,100 +82,21 @@ public class ZPackage
     }
 
     public void Write(int data) { m_writer.Write(data); }
-    public void Write(uint data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
     public void Write(float data) { m_writer.Write(data); }
-    public void Write(double data) { m_writer.Write(data); }
     public void Write(bool data) { m_writer.Write(data); }
-    public void Write(byte data) { m_writer.Write(data); }
     public void Write(string data) { m_writer.Write(data ?? ""); }
 
-    public void Write(byte[] data)
-    {
-        if (data == null) data = new byte[0];
-        m_writer.Write(data.Length);
-        m_writer.Write(data);
-    }
-
-    public void Write(Vector3 v)
-    {
-        m_writer.Write(v.x);
-        m_writer.Write(v.y);
-        m_writer.Write(v.z);
-    }
-
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
-    }
-
-    public void Write(ZPackage pkg)
-    {
-        Write(pkg.GetArray());
-    }
-
     public int ReadInt() { return m_reader.ReadInt32(); }
-    public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
-    public double ReadDouble() { return m_reader.ReadDouble(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
-    public byte ReadByte() { return m_reader.ReadByte(); }
     public string ReadString() { return m_reader.ReadString(); }
-
-    public byte[] ReadByteArray()
-    {
-        int length = m_reader.ReadInt32();
-        return m_reader.ReadBytes(length);
-    }
-
-    public Vector3 ReadVector3()
-    {
-        float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle();
-        return new Vector3(x, y, z);
-    }
-
-    public Quaternion ReadQuaternion()
-    {
-        float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle(), w = m_reader.ReadSingle();
-        return new Quaternion(x, y, z, w);
-    }
-
-    public ZPackage ReadPackage()
-    {
-        return new ZPackage(ReadByteArray());
-    }
 
     public byte[] GetArray()
     {
         m_writer.Flush();
         return m_stream.ToArray();
-    }
-
-    public int Size()
-    {
-        m_writer.Flush();
-        return (int)m_stream.Length;
-    }
-
-    public int GetPos()
-    {
-        return (int)m_stream.Position;
-    }
-
-    public void SetPos(int pos)
-    {
-        m_stream.Position = pos;
-    }
-
-    public void Clear()
-    {
-        m_writer.Flush();
-        m_stream.SetLength(0);
-        m_stream.Position = 0;
     }
 }
 
@@ -209,17 +116,13 @@ public class ZDO
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
-    private readonly Dictionary<int, Vector3> m_vectors = new Dictionary<int, Vector3>();
 
     public bool IsValid() { return m_valid; }
     public int GetPrefab() { return m_prefab; }
-    public void SetPrefab(int prefab) { m_prefab = prefab; }
-    public long GetOwner() { return m_owner; }
     public void SetOwner(long uid) { m_owner = uid; }
     public bool HasOwner() { return m_owner != 0L; }
     public bool IsOwner() { return m_owner == ZNet.GetUID(); }
     public Vector3 GetPosition() { return m_position; }
-    public void SetPosition(Vector3 pos) { m_position = pos; }
     public Quaternion GetRotation() { return m_rotation; }
     public void SetRotation(Quaternion rot) { m_rotation = rot; }
 
@@ -229,7 +132,6 @@ public class ZDO
     public void Set(int hash, bool value) { Set(hash, value ? 1 : 0); }
     public void Set(int hash, string value) { m_strings[hash] = value; DataRevision++; }
     public void Set(int hash, byte[] value) { m_byteArrays[hash] = value; DataRevision++; }
-    public void Set(int hash, Vector3 value) { m_vectors[hash] = value; DataRevision++; }
 
     public int GetInt(int hash, int defaultValue = 0) { int v; return m_ints.TryGetValue(hash, out v) ? v : defaultValue; }
     public long GetLong(int hash, long defaultValue = 0L) { long v; return m_longs.TryGetValue(hash, out v) ? v : defaultValue; }
@@ -237,28 +139,8 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) { int v; return m_ints.TryGetValue(hash, out v) ? v != 0 : defaultValue; }
     public string GetString(int hash, string defaultValue = "") { string v; return m_strings.TryGetValue(hash, out v) ? v : defaultValue; }
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) { byte[] v; return m_byteArrays.TryGetValue(hash, out v) ? v : defaultValue; }
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) { Vector3 v; return m_vectors.TryGetValue(hash, out v) ? v : defaultValue; }
-
-    public void Set(string name, int value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, long value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, float value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, bool value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, string value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, byte[] value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, Vector3 value) { Set(name.GetStableHashCode(), value); }
-
-    public int GetInt(string name, int defaultValue = 0) { return GetInt(name.GetStableHashCode(), defaultValue); }
-    public long GetLong(string name, long defaultValue = 0L) { return GetLong(name.GetStableHashCode(), defaultValue); }
-    public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(name.GetStableHashCode(), defaultValue); }
-    public bool GetBool(string name, bool defaultValue = false) { return GetBool(name.GetStableHashCode(), defaultValue); }
     public string GetString(string name, string defaultValue = "") { return GetString(name.GetStableHashCode(), defaultValue); }
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) { return GetByteArray(name.GetStableHashCode(), defaultValue); }
-    public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetVec3(name.GetStableHashCode(), defaultValue); }
-
-    public override string ToString()
-    {
-        return "ZDO:" + m_uid;
-    }
 }
 
 public class ZDOMan
@@ -282,23 +164,12 @@ public class ZDOMan
         return zdo;
     }
 
-    public ZDO GetZDO(long uid)
-    {
-        ZDO zdo;
-        return m_objectsByID.TryGetValue(uid, out zdo) ? zdo : null;
-    }
-
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null) return;
         zdo.m_valid = false;
         m_objects.Remove(zdo);
         m_objectsByID.Remove(zdo.m_uid);
-    }
-
-    public int NrOfObjects()
-    {
-        return m_objects.Count;
     }
 
     // Adds up to IterativeBatchSize ZDOs of the prefab from position `index` on; true once the whole list was walked.
@@ -315,12 +186,6 @@ public class ZDOMan
         }
         return index >= m_objects.Count;
     }
-
-    public List<ZDO> GetAllZDOsWithPrefab(string prefab)
-    {
-        int hash = prefab.GetStableHashCode();
-        return m_objects.FindAll(z => z.GetPrefab() == hash);
-    }
 }
 
 public class ZNetView : MonoBehaviour
@@ -329,7 +194,6 @@ public class ZNetView : MonoBehaviour
     // Set by ZNetScene.CreateObject so that the next ZNetView.Awake binds to an existing ZDO.
     public static ZDO m_initZDO;
     public bool m_persistent = true;
-    public bool m_distant;
     public ZDO m_zdo;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -513,12 +377,6 @@ public class ZNetScene : MonoBehaviour
             else zdo.m_valid = false;
         }
         UnityEngine.Object.Destroy(go);
-    }
-
-    public ZNetView FindInstance(ZDO zdo)
-    {
-        ZNetView view;
-        return zdo != null && m_instances.TryGetValue(zdo, out view) && view != null ? view : null;
     }
 
     public void AddInstance(ZDO zdo, ZNetView view)

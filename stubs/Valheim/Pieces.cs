@@ -1,6 +1,5 @@
 // Stand-in for Valheim's build pieces (Piece with Requirement and PieceCategory), PieceTable and Recipe,
 // written for HeimToolz's tests; not the game's code.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,15 +7,7 @@ public class Piece : MonoBehaviour
 {
     public enum PieceCategory
     {
-        Misc,
-        Crafting,
-        BuildingWorkbench,
-        BuildingStonecutter,
-        Furniture,
-        Feasts,
-        Food,
-        Meads,
-        All = 100
+        Misc
     }
 
     public class Requirement
@@ -39,7 +30,6 @@ public class Piece : MonoBehaviour
     public PieceCategory m_category = PieceCategory.Misc;
     public Sprite m_icon;
     public Requirement[] m_resources = new Requirement[0];
-    public CraftingStation m_craftingStation;
     public ZNetView m_nview;
     public long m_creator;
 
@@ -68,34 +58,18 @@ public class Piece : MonoBehaviour
         ZNetView nview = GetNView();
         return nview != null && nview.IsValid() ? nview.GetZDO().GetLong(ZDOVars.s_creator, m_creator) : m_creator;
     }
-
-    public bool IsPlacedByPlayer()
-    {
-        return GetCreator() != 0L;
-    }
-
-    public bool IsCreator()
-    {
-        return Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
-    }
 }
 
 // The build menu of a tool (hammer, hoe, cultivator); sits on the tool's item prefab.
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_canRemovePieces = true;
     public int m_selectedPiece;
 
     public Piece GetSelectedPiece()
     {
         if (m_selectedPiece < 0 || m_selectedPiece >= m_pieces.Count || m_pieces[m_selectedPiece] == null) return null;
         return m_pieces[m_selectedPiece].GetComponent<Piece>();
-    }
-
-    public void SetSelected(int index)
-    {
-        m_selectedPiece = index;
     }
 
     public bool SetSelected(Piece piece)
@@ -116,13 +90,5 @@ public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
-    public bool m_enabled = true;
-    public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
-    public int GetRequiredStationLevel(int quality)
-    {
-        return Math.Max(1, m_minStationLevel) + (quality - 1);
-    }
 }

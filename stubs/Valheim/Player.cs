@@ -112,11 +112,6 @@ public class Player : Humanoid
         return m_playerID;
     }
 
-    public string GetPlayerName()
-    {
-        return m_playerName;
-    }
-
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         m_lastMessage = msg;
@@ -135,11 +130,6 @@ public class Player : Humanoid
     public float GetStamina()
     {
         return m_stamina;
-    }
-
-    public bool HaveStamina(float amount = 0f)
-    {
-        return m_stamina > amount;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -492,23 +482,4 @@ public class Player : Humanoid
 public class PlayerProfile
 {
     public static bool s_bypassCheatChecks { get; set; }
-
-    public string m_playerName = "";
-    public long m_playerID;
-
-    public PlayerProfile(string playerName = "", long playerID = 0L)
-    {
-        m_playerName = playerName;
-        m_playerID = playerID;
-    }
-
-    public string GetName()
-    {
-        return m_playerName;
-    }
-
-    public long GetPlayerID()
-    {
-        return m_playerID;
-    }
 }

@@ -22,7 +22,6 @@ public class CookingStation : MonoBehaviour
         Burnt
     }
 
-    public string m_name = "Cooking station";
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public ItemDrop m_overCookedItem;
     public ItemDrop m_fuelItem;

@@ -93,15 +93,6 @@ public class Fermenter : MonoBehaviour
         return index >= 0 && index < m_conversion.Count ? m_conversion[index] : null;
     }
 
-    public int GetConversionIndex(string prefabName)
-    {
-        for (int i = 0; i < m_conversion.Count; i++)
-        {
-            if (m_conversion[i] != null && m_conversion[i].m_from != null && StationStore.PrefabName(m_conversion[i].m_from) == prefabName) return i;
-        }
-        return -1;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData FindCookableItem(Inventory inventory)
     {
@@ -128,20 +119,6 @@ public class Fermenter : MonoBehaviour
         bool cheated = item.m_cheated;
         if (!inventory.RemoveItem(item, 1)) return false;
         SetContent(StationStore.PrefabName(conversion.m_from), 0f, cheated);
-        return true;
-    }
-
-    // Empty: adds an input. Ready: taps the output.
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold) return false;
-        Status status = GetStatus();
-        if (status == Status.Empty) return UseItem(user, null);
-        if (status != Status.Ready) return false;
-        m_delayedTapItem = GetConversionIndex(GetContent());
-        m_delayedTapItemCheated = StationStore.GetBool(NView(), m_local, s_cheatedKey, false);
-        StationStore.SetString(NView(), m_local, ZDOVars.s_content, "");
-        DelayedTap();
         return true;
     }
 

@@ -7,8 +7,6 @@ using UnityEngine;
 
 public class Switch : MonoBehaviour
 {
-    public string m_name = "";
-    public string m_hoverText = "";
     // Set up by the owning station (Smelter.Awake wires its two switches).
     [NonSerialized] public Func<Switch, Humanoid, ItemDrop.ItemData, bool> m_onUse;
     [NonSerialized] public Func<string> m_onHover;
@@ -18,11 +16,6 @@ public class Switch : MonoBehaviour
     {
         if (hold || m_onUse == null) return false;
         return m_onUse(this, character, null);
-    }
-
-    public string GetHoverText()
-    {
-        return m_onHover != null ? m_onHover() : m_hoverText;
     }
 }
 

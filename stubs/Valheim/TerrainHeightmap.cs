@@ -11,8 +11,6 @@ using UnityEngine;
 public class Heightmap : MonoBehaviour
 {
     public static Color m_paintMaskDirt = new Color(1f, 0f, 0f, 1f);
-    public static Color m_paintMaskCultivated = new Color(0f, 1f, 0f, 1f);
-    public static Color m_paintMaskPaved = new Color(0f, 0f, 1f, 1f);
     public static Color m_paintMaskNothing = new Color(0f, 0f, 0f, 1f);
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
 

@@ -9,52 +9,25 @@ public class TerrainOp : MonoBehaviour
     [Serializable]
     public class Settings
     {
-        public enum PaintType
-        {
-            Dirt,
-            Cultivate,
-            Paved,
-            Reset
-        }
-
-        public float m_levelOffset;
         public bool m_level;
         public float m_levelRadius = 2f;
         public bool m_raise;
         public float m_raiseRadius = 2f;
-        public float m_raisePower;
-        public float m_raiseDelta;
         public bool m_smooth;
         public float m_smoothRadius = 3f;
-        public float m_smoothPower = 3f;
         public bool m_paintCleared = true;
-        public bool m_paintHeightCheck;
-        public PaintType m_paintType = PaintType.Dirt;
         public float m_paintRadius = 2f;
     }
 
     public Settings m_settings = new Settings();
-
-    public float GetRadius()
-    {
-        if (m_settings == null) return 0f;
-        float r = 0f;
-        if (m_settings.m_level) r = Mathf.Max(r, m_settings.m_levelRadius);
-        if (m_settings.m_raise) r = Mathf.Max(r, m_settings.m_raiseRadius);
-        if (m_settings.m_smooth) r = Mathf.Max(r, m_settings.m_smoothRadius);
-        if (m_settings.m_paintCleared) r = Mathf.Max(r, m_settings.m_paintRadius);
-        return r;
-    }
 }
 
 public class TerrainModifier : MonoBehaviour
 {
     public bool m_level;
     public float m_levelRadius = 2f;
-    public float m_levelOffset;
     public bool m_smooth;
     public float m_smoothRadius = 3f;
-    public float m_smoothPower = 3f;
 }
 
 public class ClutterSystem : MonoBehaviour

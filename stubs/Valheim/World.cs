@@ -7,18 +7,7 @@ using UnityEngine;
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
     public static int m_worldLevel;
-
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -55,11 +44,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name)
     {
         return name != null && m_globalKeys.Contains(name);
-    }
-
-    public List<string> GetGlobalKeys()
-    {
-        return new List<string>(m_globalKeys);
     }
 
     // Top of the highest terrain under the point (a Heightmap's surface, or a collider on the "terrain" layer),
@@ -119,11 +103,6 @@ public class EnvMan : MonoBehaviour
         return m_currentEnv;
     }
 
-    public void SetCurrentEnvironment(string name)
-    {
-        m_currentEnv = new EnvSetup { m_name = name };
-    }
-
     public Vector3 GetWindDir()
     {
         return m_windDir;
@@ -137,25 +116,13 @@ public class EnvMan : MonoBehaviour
 
 public class FejdStartup : MonoBehaviour
 {
-    public static FejdStartup instance;
-
     // Steps of the intro cinematic that ran; m_introDone once it finished.
     public int steps;
     public bool m_introDone;
 
-    private void Awake()
-    {
-        instance = this;
-    }
-
     private void Start()
     {
         StartCoroutine(PlayIntroCinematic());
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
