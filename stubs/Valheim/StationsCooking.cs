@@ -201,15 +201,7 @@ public class CookingStation : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData FindCookableItem(Inventory inventory)
     {
-        if (inventory == null) return null;
-        foreach (ItemConversion c in m_conversion)
-        {
-            string name = c != null ? StationStore.SharedName(c.m_from) : null;
-            if (string.IsNullOrEmpty(name)) continue;
-            ItemDrop.ItemData item = inventory.GetItem(name, -1, false);
-            if (item != null) return item;
-        }
-        return null;
+        return StationStore.FirstHeld(inventory, m_conversion.ConvertAll(c => c != null ? c.m_from : null));
     }
 
     // Puts one cookable item from the user's inventory (the given one, or the first found) on a free slot.

@@ -140,15 +140,7 @@ public class Smelter : MonoBehaviour
     // First convertible ore the inventory holds, in m_conversion order.
     public ItemDrop.ItemData FindCookableItem(Inventory inventory)
     {
-        if (inventory == null) return null;
-        foreach (ItemConversion c in m_conversion)
-        {
-            string name = c != null ? StationStore.SharedName(c.m_from) : null;
-            if (string.IsNullOrEmpty(name)) continue;
-            ItemDrop.ItemData item = inventory.GetItem(name, -1, false);
-            if (item != null) return item;
-        }
-        return null;
+        return StationStore.FirstHeld(inventory, m_conversion.ConvertAll(c => c != null ? c.m_from : null));
     }
 
     private bool UsesFuel()

@@ -93,6 +93,19 @@ internal static class StationStore
         return item != null && item.m_shared != null ? item.m_shared.m_name : null;
     }
 
+    // The inventory's first item that is one of the given inputs, in their order.
+    public static ItemDrop.ItemData FirstHeld(Inventory inventory, List<ItemDrop> inputs)
+    {
+        if (inventory == null) return null;
+        foreach (ItemDrop input in inputs)
+        {
+            string name = SharedName(input);
+            ItemDrop.ItemData item = string.IsNullOrEmpty(name) ? null : inventory.GetItem(name, -1, false);
+            if (item != null) return item;
+        }
+        return null;
+    }
+
     public static ItemDrop SpawnDrop(ItemDrop prefab, Vector3 position, int stack, bool cheated)
     {
         if (prefab == null) return null;
