@@ -167,13 +167,7 @@ public class Smelter : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
-        string fuelName = StationStore.SharedName(m_fuelItem);
-        if (user == null || string.IsNullOrEmpty(fuelName)) return false;
-        if (item != null && StationStore.SharedName(item) != fuelName) return false;
-        if (GetFuel() >= m_maxFuel) return false;
-        Inventory inventory = user.GetInventory();
-        if (inventory == null || inventory.GetItem(fuelName, -1, false) == null) return false;
-        inventory.RemoveItem(fuelName, 1, -1, true);
+        if (GetFuel() >= m_maxFuel || !StationStore.TakeOne(user, m_fuelItem, item)) return false;
         SetFuel(GetFuel() + 1f);
         return true;
     }

@@ -93,6 +93,18 @@ internal static class StationStore
         return item != null && item.m_shared != null ? item.m_shared.m_name : null;
     }
 
+    // Takes one unit of the wanted item from the user's inventory; an offered item of another kind is refused.
+    public static bool TakeOne(Humanoid user, ItemDrop wanted, ItemDrop.ItemData offered)
+    {
+        string name = SharedName(wanted);
+        if (user == null || string.IsNullOrEmpty(name)) return false;
+        if (offered != null && SharedName(offered) != name) return false;
+        Inventory inventory = user.GetInventory();
+        if (inventory == null || inventory.GetItem(name, -1, false) == null) return false;
+        inventory.RemoveItem(name, 1, -1, true);
+        return true;
+    }
+
     // The inventory's first item that is one of the given inputs, in their order.
     public static ItemDrop.ItemData FirstHeld(Inventory inventory, List<ItemDrop> inputs)
     {
