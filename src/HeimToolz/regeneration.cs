@@ -13,25 +13,27 @@ static class StaminaUsePatch {
     private static void Prefix(ref float v) {
         if (HeimToolzPlugin.On(HeimToolzPlugin.RegenerationEnabled)) v *= HeimToolzPlugin.StaminaCostMultiplier.Value;
     }
+
+    /// <summary>
+    /// A cost starts the regen delay; it is scaled once here, e.g. 2 s at 0.5 becomes 1 s.
+    /// </summary>
+    private static void Postfix(float v, ref float ___m_staminaRegenTimer) {
+        if (HeimToolzPlugin.On(HeimToolzPlugin.RegenerationEnabled) && v != 0f) ___m_staminaRegenTimer *= HeimToolzPlugin.StaminaRegenDelayMultiplier.Value;
+    }
 }
 
 [HarmonyPatch]
 static class RegenStatsPatch {
     /// <summary>
     /// __state passes stamina from before the update to the postfix; 0 means disabled or
-    /// unreadable. The regen timer and eitr rate are set before the update runs.
+    /// unreadable. The eitr rate is set before the update runs.
     /// </summary>
     private static void Prefix(Player __instance, ref float __state) {
         __state = 0f;
         if (!HeimToolzPlugin.On(HeimToolzPlugin.RegenerationEnabled)) return;
         var staminaField = AccessTools.Field(typeof(Player), "m_stamina");
-        var staminaTimerField = AccessTools.Field(typeof(Player), "m_staminaRegenTimer");
         var eitrField = AccessTools.Field(typeof(Player), "m_eiterRegen");
         if (staminaField != null) __state = System.Convert.ToSingle(staminaField.GetValue(__instance));
-        if (staminaTimerField != null) {
-            var timer = System.Convert.ToSingle(staminaTimerField.GetValue(__instance));
-            staminaTimerField.SetValue(__instance, timer * HeimToolzPlugin.StaminaRegenDelayMultiplier.Value);
-        }
         if (eitrField != null) eitrField.SetValue(__instance, HeimToolzPlugin.EitrRegenRate.Value);
     }
 

@@ -290,6 +290,8 @@ namespace HeimToolzUnified
             }
             try { MaintainChestSortUi(); }
             catch (Exception ex) { if (!_chestSortUiLoggedFailure) { _chestSortUiLoggedFailure = true; Logger.LogWarning("Chest SORT was isolated after a UI error; HeimToolz modules remain active. " + ex.Message); } }
+            // A right-click is read on every frame, so one between upkeeps also stops auto-reel.
+            try { if (_autoReelActive && Input.GetMouseButtonDown(1)) { _autoReelCancelled = true; _autoReelActive = false; } } catch { }
             // Unscaled time keeps this 0.75 s upkeep running while the game's time scale is 0.
             if (Time.unscaledTime < _nextMaintain) return; _nextMaintain = Time.unscaledTime + 0.75f;
             // Neutralization is retried on each upkeep tick until the core has been found and each
@@ -786,7 +788,7 @@ namespace HeimToolzUnified
                     else if (requirement == null && value != null && AccessTools.Field(value.GetType(), "m_resItem") != null) requirement = value;
                     else if (parameters != null && i < parameters.Length && value is int)
                     {
-                        string name = parameters[i].Name ?? ""; if (string.Equals(name, "quality", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "qualityLevel", StringComparison.OrdinalIgnoreCase)) quality = (int)value; else if (string.Equals(name, "amount", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "multiplier", StringComparison.OrdinalIgnoreCase)) multiplier = (int)value;
+                        string name = parameters[i].Name ?? ""; if (string.Equals(name, "quality", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "qualityLevel", StringComparison.OrdinalIgnoreCase)) quality = (int)value; else if (string.Equals(name, "amount", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "multiplier", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "craftMultiplier", StringComparison.OrdinalIgnoreCase)) multiplier = (int)value;
                     }
                 }
                 if (root == null || requirement == null || producer == null || !ReferenceEquals(producer, Player.m_localPlayer)) return;

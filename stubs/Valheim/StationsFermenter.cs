@@ -71,8 +71,14 @@ public class Fermenter : MonoBehaviour
     public Status GetStatus()
     {
         if (string.IsNullOrEmpty(GetContent())) return Status.Empty;
-        if (m_exposed) return Status.Exposed;
-        return GetFermentationTime() < m_fermentationDuration ? Status.Fermenting : Status.Ready;
+        if (GetFermentationTime() >= m_fermentationDuration) return Status.Ready;
+        return m_exposed ? Status.Exposed : Status.Fermenting;
+    }
+
+    // While exposed, the fermenting time starts again.
+    public void Update()
+    {
+        if (GetStatus() == Status.Exposed) StationStore.SetFloat(NView(), m_local, ZDOVars.s_startTime, Time.time);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -342,8 +342,9 @@ namespace HeimToolz.Tests
                 Upkeep();
                 Assert.True(JumpSeen(p));
 
+                // The click falls on a frame between upkeeps.
                 Input.SetMouseButton(1, true);
-                Upkeep();
+                EngineLoop.RunFrame(0.05f);
                 Input.SetMouseButton(1, false);
                 Assert.False(JumpSeen(p));
                 Upkeep();

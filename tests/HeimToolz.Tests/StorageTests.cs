@@ -409,9 +409,9 @@ namespace HeimToolz.Tests
                 Piece wall = Wall(w, 5);
                 hud.SetupPieceInfo(wall);
                 Assert.Equal("5/52", AmountText(hud.m_requirementItems[0]));
-                InventoryGui gui = Crafting(w, 5);
+                InventoryGui gui = Crafting(w, 5, 3);
                 gui.UpdateRecipeRequirements(p);
-                Assert.Equal("5/52", AmountText(gui.m_recipeRequirementList[0]));
+                Assert.Equal("15/52", AmountText(gui.m_recipeRequirementList[0]));
 
                 using (Game.Set(RuntimeHost.RemoteWiFiShowRequirementTotals, false)) hud.SetupPieceInfo(wall);
                 Assert.Equal("12/5", AmountText(hud.m_requirementItems[0]));

@@ -56,6 +56,15 @@ namespace HeimToolz.Tests
                 f.SetContent("MeadBaseTasty", 60f);
                 Assert.Equal(Fermenter.Status.Fermenting, f.GetStatus());
                 Assert.StartsWith("Fermenter\n( Fermenting )", f.GetHoverText());
+                Game.Frames(121f, 1f);
+                Assert.Equal(Fermenter.Status.Ready, f.GetStatus());
+
+                using (Game.Set(HeimToolzPlugin.FermenterNoCover, false))
+                {
+                    f.SetContent("MeadBaseTasty");
+                    Game.Frames(181f, 1f);
+                    Assert.Equal(Fermenter.Status.Exposed, f.GetStatus());
+                }
             }
         }
 

@@ -55,9 +55,13 @@ namespace HeimToolz.Tests
                 p.UpdateStats(1f);
                 Assert.Equal(54f, p.GetStamina());
                 Assert.Equal(10f, p.m_eitr);
-                p.m_staminaRegenTimer = 1f;
+                // A 2 s delay at 0.5: nothing back within 1 s of the cost, then it comes.
+                p.m_staminaRegenDelay = 2f;
+                p.UseStamina(10f);
+                for (int i = 0; i < 4; i++) p.UpdateStats(0.25f);
+                Assert.Equal(49f, p.GetStamina());
                 p.UpdateStats(0.25f);
-                Assert.Equal(0.25f, p.m_staminaRegenTimer);
+                Assert.True(p.GetStamina() > 49f);
                 // From empty the gain is left as the game gave it.
                 p.m_stamina = 0f;
                 p.m_staminaRegenTimer = 0f;
