@@ -766,7 +766,7 @@ namespace HeimToolz
 
         /// <summary>
         /// Runs backwards so RemoveAt does not skip entries. Unity's null check also catches
-        /// destroyed stations.
+        /// destroyed stations; their map entry is found by reference, as Unity's check hides them.
         /// </summary>
         private static void CleanupDeadStations()
         {
@@ -775,7 +775,7 @@ namespace HeimToolz
                 StationState state = StationStates[i];
                 if (state == null || state.Station == null || state.Station.gameObject == null)
                 {
-                    if (state != null && state.Station != null)
+                    if (state != null && !ReferenceEquals(state.Station, null))
                     {
                         StationById.Remove(state.Station.GetInstanceID());
                     }

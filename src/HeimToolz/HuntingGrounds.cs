@@ -224,7 +224,8 @@ namespace HeimToolz
 
                 float spawnRadius = HeimToolzPlugin.HuntingSpawnRadius.Value;
                 int cap = GetPopulationCap(state.Species);
-                int current = CountNearbySpecies(markerObject.transform.position, spawnRadius, state.Species);
+                // Animals are counted out to at least 5, where TryFindSpawnPoint puts the nearest.
+                int current = CountNearbySpecies(markerObject.transform.position, Mathf.Max(spawnRadius, 5f), state.Species);
                 // A cap of 0 or less stops all spawning for this species.
                 if (current >= cap)
                     continue;

@@ -344,6 +344,7 @@ namespace HeimToolzUnified
             if (!ReferenceEquals(_remoteWorldManager, ZDOMan.instance) || !ReferenceEquals(_remoteScene, ZNetScene.instance) || _remotePlayerId != playerId)
             {
                 _remoteWorldManager = ZDOMan.instance; _remoteScene = ZNetScene.instance; _remotePlayerId = playerId;
+                if (_remoteScanCoroutine != null) { StopCoroutine(_remoteScanCoroutine); _remoteScanCoroutine = null; }
                 ClearRemoteWiFiIndex(); BeginRemoteWiFiScan(); return;
             }
             if (_remoteScanCoroutine == null)

@@ -180,8 +180,9 @@ namespace HeimToolzUpdate110
                 if (original != null && postfix != null)
                     harmony.Patch(original, postfix: new HarmonyMethod(postfix));
             }
-            catch
+            catch (Exception ex)
             {
+                UpdateLog.Warn("Deep North station hook " + type.Name + "." + methodName + " was unavailable: " + ex.Message);
             }
         }
 

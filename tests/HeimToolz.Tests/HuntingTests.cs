@@ -341,6 +341,18 @@ namespace HeimToolz.Tests
                 Game.Frames(3.1f);
                 Assert.Equal(2, Spawned(w, "Deer").Count);
             }
+            // A radius below 5 still spawns 5 out, and those animals count toward the cap.
+            using (var w = new World())
+            using (Spawning())
+            using (Game.Set(HeimToolzPlugin.HuntingSpawnRadius, 3f))
+            {
+                Hunting(w);
+                Creature(w, "Deer");
+                w.Player(new Vector3(10f, 0f, 0f));
+                Load(w, "Deer", Vector3.zero);
+                Game.Frames(35f);
+                Assert.Equal(2, Spawned(w, "Deer").Count);
+            }
         }
     }
 }
