@@ -160,8 +160,8 @@ namespace HeimToolzUnified
         /// and revert pieces return false to skip the original placement and report their own
         /// result through __result, which is false while the tool set is off. For hoe and
         /// cultivator pieces, both the piece prefab and the live ghost are scaled to the target
-        /// radius. The snapshot scope is kept only if something
-        /// was scaled, and the finalizer restores it after placement.
+        /// radius. The snapshot scope is kept only if something was scaled, and the finalizer
+        /// restores it after placement.
         /// </summary>
         private static bool TryPlacePiecePrefix(Player __instance, Piece piece, ref bool __result) { RestoreScope(); if (__instance == null || __instance != Player.m_localPlayer || piece == null) return true; if (IsRampPiece(piece)) { __result = Active() && ApplyRampFromCursor(__instance); return false; } if (IsRevertPiece(piece)) { __result = Active() && ApplyRevertFromCursor(__instance); return false; } if (!Active() || _radiusEnabled == null || !_radiusEnabled.Value || !_radiusActive || _radiusKind == TerrainToolKind.None) return true; float target = Mathf.Clamp(_radiusTarget, 2F, 20F); PlacementScope scope = new PlacementScope(); ScalePlacement(piece.gameObject, target, scope); GameObject ghost = GetPlacementGhost(__instance); if (ghost != null) ScalePlacement(ghost, target, scope); if (scope.Ops.Count > 0 || scope.Modifiers.Count > 0) _activeScope = scope; return true; }
         /// <summary>
