@@ -84,7 +84,7 @@ namespace HeimToolzUnified
         private Assembly _heimAssembly;
         private BaseUnityPlugin _heimPlugin;
         private float _nextMaintain;
-        private bool _neutralized;
+        private bool _bossModuleNeutralized;
         internal static ConfigEntry<bool> SimplePathfinderEnabled;
         internal static ConfigEntry<float> SimplePathfinderMultiplier;
         internal static ConfigEntry<bool> PathfinderGrappleUpgrade;
@@ -296,8 +296,8 @@ namespace HeimToolzUnified
             if (Time.unscaledTime < _nextMaintain) return; _nextMaintain = Time.unscaledTime + 0.75f;
             // Neutralization is retried on each upkeep tick until the core has been found and each
             // step has finished.
-            if (!_neutralized || !_pathfinderNeutralized) {
-                LocateHeimToolz(); if (!_neutralized) NeutralizeOriginalBossModule(); if (!_pathfinderNeutralized) SimplifyPathfinderModule();
+            if (!_bossModuleNeutralized || !_pathfinderNeutralized) {
+                LocateHeimToolz(); if (!_bossModuleNeutralized) NeutralizeOriginalBossModule(); if (!_pathfinderNeutralized) SimplifyPathfinderModule();
             }
             MaintainPassivePowers(); MaintainPathfinderGrappleUpgrade(); MaintainRemoteWiFiStorage();
         }
@@ -780,19 +780,19 @@ namespace HeimToolzUnified
             if (RemoteWiFiEnabled == null || !RemoteWiFiEnabled.Value || RemoteWiFiCrafting == null || !RemoteWiFiCrafting.Value || RemoteWiFiShowRequirementTotals == null || !RemoteWiFiShowRequirementTotals.Value || args == null) return;
             try
             {
-                Transform root = null; object requirement = null; Player producer = null; int quality = 1; int multiplier = 1; ParameterInfo[] parameters = method != null ? method.GetParameters() : null;
+                Transform root = null; object requirement = null; Player player = null; int quality = 1; int multiplier = 1; ParameterInfo[] parameters = method != null ? method.GetParameters() : null;
                 for (int i = 0; i < args.Length; i++)
                 {
                     object value = args[i];
                     if (root == null && value is Transform) root = value as Transform;
-                    else if (producer == null && value is Player) producer = value as Player;
+                    else if (player == null && value is Player) player = value as Player;
                     else if (requirement == null && value != null && AccessTools.Field(value.GetType(), "m_resItem") != null) requirement = value;
                     else if (parameters != null && i < parameters.Length && value is int)
                     {
                         string name = parameters[i].Name ?? ""; if (string.Equals(name, "quality", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "qualityLevel", StringComparison.OrdinalIgnoreCase)) quality = (int)value; else if (string.Equals(name, "amount", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "multiplier", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "craftMultiplier", StringComparison.OrdinalIgnoreCase)) multiplier = (int)value;
                     }
                 }
-                if (root == null || requirement == null || producer == null || !ReferenceEquals(producer, Player.m_localPlayer)) return;
+                if (root == null || requirement == null || player == null || !ReferenceEquals(player, Player.m_localPlayer)) return;
                 string itemName; int required;
                 if (!TryGetRemoteRequirementInfo(requirement, quality, multiplier, out itemName, out required)) return;
                 int total = GetRemoteWiFiDisplayedTotal(itemName);
@@ -979,10 +979,10 @@ namespace HeimToolzUnified
             {
                 RemoteChestRecord record = ordered[i]; if (!IsRemoteRecordWritable(record)) continue;
                 Inventory inventory = LoadRemoteInventory(record.Zdo, record.Width, record.Height); if (inventory == null) continue;
-                int wanted = amount - removed; int done = RemoveItemStacks(inventory, itemName, wanted);
+                int wanted = amount - removed; int taken = RemoveItemStacks(inventory, itemName, wanted);
                 // The record is rebuilt from the saved ZDO so the cached counts match what the
                 // chest now holds.
-                if (done > 0) { SaveRemoteInventory(record.Zdo, inventory); removed += done; RemoteChestRecord rebuilt = BuildRemoteChestRecord(record.Zdo, record.PrefabName, _remotePlayerId); ReplaceRemoteRecord(rebuilt); }
+                if (taken > 0) { SaveRemoteInventory(record.Zdo, inventory); removed += taken; RemoteChestRecord rebuilt = BuildRemoteChestRecord(record.Zdo, record.PrefabName, _remotePlayerId); ReplaceRemoteRecord(rebuilt); }
             }
             return removed;
         }
@@ -1213,8 +1213,8 @@ namespace HeimToolzUnified
                     {
                         ItemDrop.ItemData target = sorted[j];
                         if (target == null || target.m_shared == null || target.m_shared.m_maxStackSize <= 1 || target.m_stack >= target.m_shared.m_maxStackSize || !ChestSortSameStackKind(target, item)) continue;
-                        int space = Mathf.Min(target.m_shared.m_maxStackSize - target.m_stack, item.m_stack);
-                        target.m_stack += space; item.m_stack -= space;
+                        int moved = Mathf.Min(target.m_shared.m_maxStackSize - target.m_stack, item.m_stack);
+                        target.m_stack += moved; item.m_stack -= moved;
                     }
                 }
                 if (item.m_stack > 0) sorted.Add(item);
@@ -1261,9 +1261,9 @@ namespace HeimToolzUnified
         {
             if (left == null || right == null || left.m_shared == null || right.m_shared == null) return false;
             if (!string.Equals(left.m_shared.m_name, right.m_shared.m_name, StringComparison.Ordinal) || left.m_quality != right.m_quality || left.m_worldLevel != right.m_worldLevel || left.m_variant != right.m_variant) return false;
-            Dictionary<string, string> a = left.m_customData, b = right.m_customData;
-            int ac = a != null ? a.Count : 0, bc = b != null ? b.Count : 0; if (ac != bc) return false; if (ac == 0) return true;
-            foreach (KeyValuePair<string, string> pair in a) { string other; if (b == null || !b.TryGetValue(pair.Key, out other) || !string.Equals(other, pair.Value, StringComparison.Ordinal)) return false; }
+            Dictionary<string, string> leftData = left.m_customData, rightData = right.m_customData;
+            int leftCount = leftData != null ? leftData.Count : 0, rightCount = rightData != null ? rightData.Count : 0; if (leftCount != rightCount) return false; if (leftCount == 0) return true;
+            foreach (KeyValuePair<string, string> pair in leftData) { string other; if (rightData == null || !rightData.TryGetValue(pair.Key, out other) || !string.Equals(other, pair.Value, StringComparison.Ordinal)) return false; }
             return true;
         }
         /// <summary>
@@ -1278,7 +1278,7 @@ namespace HeimToolzUnified
                 Type type = ChestSortGridPositionField.FieldType; object pos = null;
                 ConstructorInfo ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(int), typeof(int) }, null);
                 if (ctor != null) pos = ctor.Invoke(new object[] { x, y });
-                else { pos = Activator.CreateInstance(type); FieldInfo fx = AccessTools.Field(type, "x"), fy = AccessTools.Field(type, "y"); if (fx != null) fx.SetValue(pos, x); if (fy != null) fy.SetValue(pos, y); }
+                else { pos = Activator.CreateInstance(type); FieldInfo xField = AccessTools.Field(type, "x"), yField = AccessTools.Field(type, "y"); if (xField != null) xField.SetValue(pos, x); if (yField != null) yField.SetValue(pos, y); }
                 if (pos != null) ChestSortGridPositionField.SetValue(item, pos);
             }
             catch { }
@@ -1428,9 +1428,9 @@ namespace HeimToolzUnified
             if (point == null || !ToolsCoreEnabled() || PathfinderGrappleUpgrade == null || !PathfinderGrappleUpgrade.Value) return;
             try
             {
-                float def;
-                if (!_grapplePointDefaults.TryGetValue(point, out def)) { def = point.m_maxLength; _grapplePointDefaults[point] = def; }
-                point.m_maxLength = def * 2f;
+                float defaultLength;
+                if (!_grapplePointDefaults.TryGetValue(point, out defaultLength)) { defaultLength = point.m_maxLength; _grapplePointDefaults[point] = defaultLength; }
+                point.m_maxLength = defaultLength * 2f;
             }
             catch { }
         }
@@ -1487,12 +1487,12 @@ namespace HeimToolzUnified
         {
             if (attack == null) return;
             KnownGrappleAttacks.Add(attack);
-            GrappleAttackDefaults def;
-            if (!_grappleAttackDefaults.TryGetValue(attack, out def)) { def = new GrappleAttackDefaults { ReloadTime = attack.m_reloadTime, BlockReloadTime = attack.m_blockReloadTime, LaunchAngle = attack.m_launchAngle, ProjectileAccuracy = attack.m_projectileAccuracy, ProjectileAccuracyMin = attack.m_projectileAccuracyMin }; _grappleAttackDefaults[attack] = def; }
-            attack.m_reloadTime = instantReload ? 0.01f : def.ReloadTime;
-            attack.m_blockReloadTime = instantReload ? 0f : def.BlockReloadTime;
+            GrappleAttackDefaults defaults;
+            if (!_grappleAttackDefaults.TryGetValue(attack, out defaults)) { defaults = new GrappleAttackDefaults { ReloadTime = attack.m_reloadTime, BlockReloadTime = attack.m_blockReloadTime, LaunchAngle = attack.m_launchAngle, ProjectileAccuracy = attack.m_projectileAccuracy, ProjectileAccuracyMin = attack.m_projectileAccuracyMin }; _grappleAttackDefaults[attack] = defaults; }
+            attack.m_reloadTime = instantReload ? 0.01f : defaults.ReloadTime;
+            attack.m_blockReloadTime = instantReload ? 0f : defaults.BlockReloadTime;
             if (enabled) { attack.m_launchAngle = 0f; attack.m_projectileAccuracy = 0f; attack.m_projectileAccuracyMin = 0f; }
-            else { attack.m_launchAngle = def.LaunchAngle; attack.m_projectileAccuracy = def.ProjectileAccuracy; attack.m_projectileAccuracyMin = def.ProjectileAccuracyMin; }
+            else { attack.m_launchAngle = defaults.LaunchAngle; attack.m_projectileAccuracy = defaults.ProjectileAccuracy; attack.m_projectileAccuracyMin = defaults.ProjectileAccuracyMin; }
             if (attack.m_attackProjectile != null) KnownGrappleProjectileNames.Add(NormalizeObjectName(attack.m_attackProjectile.name));
         }
         private static string NormalizeObjectName(string value)
@@ -1535,8 +1535,8 @@ namespace HeimToolzUnified
                 if (item.m_shared != null)
                 {
                     if (!string.IsNullOrEmpty(item.m_shared.m_name) && item.m_shared.m_name.IndexOf("grap", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-                    Attack a = item.m_shared.m_attack;
-                    if (a != null && a.m_attackProjectile != null && !string.IsNullOrEmpty(a.m_attackProjectile.name) && a.m_attackProjectile.name.IndexOf("grap", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                    Attack primaryAttack = item.m_shared.m_attack;
+                    if (primaryAttack != null && primaryAttack.m_attackProjectile != null && !string.IsNullOrEmpty(primaryAttack.m_attackProjectile.name) && primaryAttack.m_attackProjectile.name.IndexOf("grap", StringComparison.OrdinalIgnoreCase) >= 0) return true;
                 }
             }
             catch { }
@@ -1564,7 +1564,7 @@ namespace HeimToolzUnified
         /// </summary>
         private void NeutralizeOriginalBossModule()
         {
-            if (_neutralized || _heimAssembly == null || HarmonyInstance == null) return;
+            if (_bossModuleNeutralized || _heimAssembly == null || HarmonyInstance == null) return;
             try
             {
                 List<MethodBase> methods = Harmony.GetAllPatchedMethods().ToList();
@@ -1572,19 +1572,19 @@ namespace HeimToolzUnified
                 {
                     Patches patches = Harmony.GetPatchInfo(method);
                     if (patches == null) continue;
-                    UnpatchMatching(method, patches.Prefixes); UnpatchMatching(method, patches.Postfixes); UnpatchMatching(method, patches.Transpilers); UnpatchMatching(method, patches.Finalizers);
+                    UnpatchOriginalBoss(method, patches.Prefixes); UnpatchOriginalBoss(method, patches.Postfixes); UnpatchOriginalBoss(method, patches.Transpilers); UnpatchOriginalBoss(method, patches.Finalizers);
                 }
                 foreach (Type type in SafeGetTypes(_heimAssembly))
                 {
                     if (type == null) continue;
                     if (string.Equals(type.Name, "BossPowerRuntime", StringComparison.Ordinal)) { PatchOriginalBossRuntimeMethod(type, "MaintainBossPowers"); PatchOriginalBossRuntimeMethod(type, "EnsureBossPower"); PatchOriginalBossRuntimeMethod(type, "RemoveManagedBossPowers"); }
                 }
-                _neutralized = true;
+                _bossModuleNeutralized = true;
                 Logger.LogInfo("Original HeimToolz BossPowers Harmony patches/runtime neutralized; other modules left untouched.");
             }
             catch (Exception ex) { Logger.LogError("Could not fully neutralize the original BossPowers module: " + ex); }
         }
-        private void UnpatchMatching(MethodBase original, IEnumerable<Patch> patches)
+        private void UnpatchOriginalBoss(MethodBase original, IEnumerable<Patch> patches)
         {
             if (patches == null) return;
             foreach (Patch patch in patches.ToArray())
@@ -1857,8 +1857,8 @@ namespace HeimToolzUnified
                 MethodInfo controlled = AccessTools.Method(typeof(Player), "GetControlledShip");
                 if (controlled != null)
                 {
-                    object owner = controlled.Invoke(Player.m_localPlayer, null);
-                    if (ReferenceEquals(owner, ship)) return true;
+                    object controlledShip = controlled.Invoke(Player.m_localPlayer, null);
+                    if (ReferenceEquals(controlledShip, ship)) return true;
                 }
             }
             catch { }
