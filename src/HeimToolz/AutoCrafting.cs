@@ -681,8 +681,7 @@ namespace HeimToolz
             try
             {
                 MethodInfo[] methods = typeof(Fireplace).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                int i;
-                for (i = 0; i < methods.Length; i++)
+                for (int i = 0; i < methods.Length; i++)
                 {
                     MethodInfo method = methods[i];
                     if (method != null && method.Name == "RPC_AddFuel")
@@ -691,7 +690,7 @@ namespace HeimToolz
                     }
                 }
 
-                for (i = 0; i < methods.Length; i++)
+                for (int i = 0; i < methods.Length; i++)
                 {
                     MethodInfo method = methods[i];
                     if (method != null && method.Name == "RPC_AddFuelAmount")
@@ -951,8 +950,8 @@ namespace HeimToolz
                 state.NextInputIndex = 0;
             }
 
-            int checkedCount = state.Inputs.Count;
-            for (int i = 0; i < checkedCount; i++)
+            int inputCount = state.Inputs.Count;
+            for (int i = 0; i < inputCount; i++)
             {
                 // The index advances before any check, so inputs that are skipped still move the
                 // rotation on.
@@ -998,25 +997,25 @@ namespace HeimToolz
                 return false;
             }
 
-            string n = sharedName.Trim().ToLowerInvariant();
+            string normalized = sharedName.Trim().ToLowerInvariant();
             KilnWoodTypes allowed = HeimToolzPlugin.AutoCraftingKilnWoodTypes.Value;
 
-            if ((n == "$item_wood" || n == "wood") && (allowed & KilnWoodTypes.Wood) != 0)
+            if ((normalized == "$item_wood" || normalized == "wood") && (allowed & KilnWoodTypes.Wood) != 0)
             {
                 return true;
             }
 
-            if ((n == "$item_roundlog" || n == "$item_corewood" || n == "roundlog" || n == "corewood") && (allowed & KilnWoodTypes.CoreWood) != 0)
+            if ((normalized == "$item_roundlog" || normalized == "$item_corewood" || normalized == "roundlog" || normalized == "corewood") && (allowed & KilnWoodTypes.CoreWood) != 0)
             {
                 return true;
             }
 
-            if ((n == "$item_finewood" || n == "finewood") && (allowed & KilnWoodTypes.FineWood) != 0)
+            if ((normalized == "$item_finewood" || normalized == "finewood") && (allowed & KilnWoodTypes.FineWood) != 0)
             {
                 return true;
             }
 
-            if ((n == "$item_yggdrasilwood" || n == "yggdrasilwood") && (allowed & KilnWoodTypes.YggdrasilWood) != 0)
+            if ((normalized == "$item_yggdrasilwood" || normalized == "yggdrasilwood") && (allowed & KilnWoodTypes.YggdrasilWood) != 0)
             {
                 return true;
             }
@@ -1761,8 +1760,8 @@ namespace HeimToolz
 
                 // Success is measured by the change in count, not by AddItem's result, so a
                 // partial fit can be told apart from a full one.
-                int anyAfterAdd = NearbyStorage.CountRaw(inventory, name);
-                int added = Math.Max(0, anyAfterAdd - before);
+                int countAfterAdd = NearbyStorage.CountRaw(inventory, name);
+                int added = Math.Max(0, countAfterAdd - before);
                 // The ground drop is destroyed only after the whole stack is in the chest.
                 if (added >= amount)
                 {

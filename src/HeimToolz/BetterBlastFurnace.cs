@@ -36,9 +36,9 @@ namespace HeimToolz
         {
             if (smelter == null || smelter.gameObject == null) return false;
             // Any object whose name contains "blast" counts, in any letter case.
-            string n = ((smelter.gameObject.name ?? "") + "").ToLowerInvariant();
+            string name = (smelter.gameObject.name ?? "").ToLowerInvariant();
             // Match Smelter_blast or Smelter_blast(Clone).
-            return n.Contains("blast");
+            return name.Contains("blast");
         }
 
         private static OriginalState Capture(Smelter smelter)

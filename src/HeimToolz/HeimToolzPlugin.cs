@@ -253,9 +253,9 @@ namespace HeimToolz
             if (AutoSortHotkey.Value.IsDown()) NearbyStorage.AutoSort(Player.m_localPlayer);
         }
 
-        public static bool On(ConfigEntry<bool> x)
+        public static bool On(ConfigEntry<bool> feature)
         {
-            return Instance != null && MasterEnabled.Value && x.Value;
+            return Instance != null && MasterEnabled.Value && feature.Value;
         }
 
         public static bool IsBossPowerAvailable(ConfigEntry<bool> bossEnabled, string globalKey)
@@ -406,16 +406,16 @@ namespace HeimToolz
             Piece.Requirement[] requirements = __args[0] as Piece.Requirement[];
             if (requirements == null) return true;
 
-            // Defaults apply when an argument is absent or fails conversion: multiplier 1, level
-            // -1, item multiplier 1.
-            int localMultiplier = 1;
-            int playerLevel = -1;
-            int itemMultiplier = 1;
-            try { localMultiplier = Convert.ToInt32(__args[1]); } catch { }
-            if (__args.Length > 2) { try { playerLevel = Convert.ToInt32(__args[2]); } catch { } }
-            if (__args.Length > 3) { try { itemMultiplier = Convert.ToInt32(__args[3]); } catch { } }
+            // Defaults apply when an argument is absent or fails conversion: quality level 1, item
+            // quality -1, multiplier 1.
+            int qualityLevel = 1;
+            int itemQuality = -1;
+            int multiplier = 1;
+            try { qualityLevel = Convert.ToInt32(__args[1]); } catch { }
+            if (__args.Length > 2) { try { itemQuality = Convert.ToInt32(__args[2]); } catch { } }
+            if (__args.Length > 3) { try { multiplier = Convert.ToInt32(__args[3]); } catch { } }
 
-            NearbyStorage.Consume(__instance, requirements, localMultiplier, playerLevel, itemMultiplier);
+            NearbyStorage.Consume(__instance, requirements, qualityLevel, itemQuality, multiplier);
             return false;
         }
 
@@ -481,8 +481,7 @@ namespace HeimToolz
         {
             if (!NearbyStorage.Active || !HeimToolzPlugin.UseItemsFromChestsEnabled.Value || __instance == null || __args == null) return;
             Humanoid humanoid = null;
-            int i;
-            for (i = 0; i < __args.Length; i++)
+            for (int i = 0; i < __args.Length; i++)
             {
                 if (humanoid == null && __args[i] is Humanoid) humanoid = (Humanoid)__args[i];
                 // A true bool argument ends the patch, so that interaction variant never pulls
@@ -575,8 +574,7 @@ namespace HeimToolz
         {
             if (!NearbyStorage.Active || !HeimToolzPlugin.UseItemsFromChestsEnabled.Value || __instance == null || __args == null) return;
             Humanoid humanoid = null;
-            int i;
-            for (i = 0; i < __args.Length; i++)
+            for (int i = 0; i < __args.Length; i++)
             {
                 if (humanoid == null && __args[i] is Humanoid) humanoid = (Humanoid)__args[i];
                 if (__args[i] is bool && (bool)__args[i]) return;
@@ -740,11 +738,11 @@ namespace HeimToolz
                 if (_slotsField != null)
                 {
                     object slots = _slotsField.GetValue(station);
-                    Array a = slots as Array;
-                    if (a != null) return a.Length;
+                    Array array = slots as Array;
+                    if (array != null) return array.Length;
                     // Some versions expose a List<T> or similar collection.
-                    System.Collections.ICollection c = slots as System.Collections.ICollection;
-                    if (c != null) return c.Count;
+                    ICollection collection = slots as ICollection;
+                    if (collection != null) return collection.Count;
                 }
             }
             catch {}
@@ -841,13 +839,13 @@ namespace HeimToolz
             ParameterInfo[] ps = _removeDoneMethod.GetParameters();
             object[] args = new object[ps.Length];
             // Finished items are dropped 1.25 units above the station's position.
-            Vector3 p = station.transform.position + Vector3.up * 1.25f;
+            Vector3 dropPoint = station.transform.position + Vector3.up * 1.25f;
             for (int i = 0; i < ps.Length; i++)
             {
                 Type pt = ps[i].ParameterType;
                 // A long parameter is passed as 0 and a Vector3 as the drop point.
                 if (pt == typeof(long)) args[i] = 0L;
-                else if (pt == typeof(Vector3)) args[i] = p;
+                else if (pt == typeof(Vector3)) args[i] = dropPoint;
                 else if (pt == typeof(int)) args[i] = 1;
                 else if (pt == typeof(float)) args[i] = 1f;
                 else if (pt == typeof(bool)) args[i] = false;

@@ -145,7 +145,7 @@ namespace HeimToolz
             // dictionary cannot be changed while it is being enumerated.
             DeadMarkerIds.Clear();
 
-            foreach (System.Collections.Generic.KeyValuePair<int, MarkerState> pair in Markers)
+            foreach (KeyValuePair<int, MarkerState> pair in Markers)
             {
                 MarkerState state = pair.Value;
                 if (state == null || state.View == null || state.View.gameObject == null)
@@ -154,8 +154,7 @@ namespace HeimToolz
                 }
             }
 
-            int i;
-            for (i = 0; i < DeadMarkerIds.Count; i++)
+            for (int i = 0; i < DeadMarkerIds.Count; i++)
             {
                 Markers.Remove(DeadMarkerIds[i]);
             }
@@ -194,7 +193,7 @@ namespace HeimToolz
             if (player == null)
                 return;
 
-            foreach (System.Collections.Generic.KeyValuePair<int, MarkerState> pair in Markers)
+            foreach (KeyValuePair<int, MarkerState> pair in Markers)
             {
                 MarkerState state = pair.Value;
                 if (state == null || state.View == null || state.View.gameObject == null)
@@ -233,7 +232,7 @@ namespace HeimToolz
                 // At most one animal per marker per interval. There are up to 8 rounds of up to 12
                 // random points each, so at most 96 candidates, and the loop stops at the first
                 // successful spawn.
-                for (i = 0; i < 8; i++)
+                for (int i = 0; i < 8; i++)
                 {
                     Vector3 point;
                     if (!TryFindSpawnPoint(markerObject.transform.position, spawnRadius, out point))
@@ -884,8 +883,8 @@ namespace HeimToolz
 
                 if (prefab != null && !string.IsNullOrEmpty(biome))
                 {
-                    Character c = prefab.GetComponent<Character>();
-                    if (c != null && !(c is Player))
+                    Character character = prefab.GetComponent<Character>();
+                    if (character != null && !(character is Player))
                         RegisterMobDefinition(prefab, biome);
                 }
 
@@ -987,13 +986,13 @@ namespace HeimToolz
             string name = prefab != null ? (prefab.name ?? "Mob") : "Mob";
             try
             {
-                Character c = prefab.GetComponent<Character>();
-                if (c != null)
+                Character character = prefab.GetComponent<Character>();
+                if (character != null)
                 {
-                    FieldInfo fi = AccessTools.Field(c.GetType(), "m_name");
-                    if (fi == null)
-                        fi = AccessTools.Field(typeof(Character), "m_name");
-                    string value = fi == null ? "" : fi.GetValue(c) as string;
+                    FieldInfo nameField = AccessTools.Field(character.GetType(), "m_name");
+                    if (nameField == null)
+                        nameField = AccessTools.Field(typeof(Character), "m_name");
+                    string value = nameField == null ? "" : nameField.GetValue(character) as string;
                     // The leading "$" of the name token is stripped, so "$enemy_x" becomes
                     // "enemy_x"; no localisation is applied.
                     if (!string.IsNullOrEmpty(value))
@@ -1020,8 +1019,7 @@ namespace HeimToolz
             if (!string.IsNullOrEmpty(displayName))
                 candidates.Add("Trophy" + displayName.Replace(" ", "").Replace("-", "").Replace("'", ""));
 
-            int i;
-            for (i = 0; i < candidates.Count; i++)
+            for (int i = 0; i < candidates.Count; i++)
             {
                 try
                 {
@@ -1042,7 +1040,7 @@ namespace HeimToolz
                 if (list != null)
                 {
                     string wanted = SanitizeSpawnerName(species).Replace("_", "");
-                    for (i = 0; i < list.Count; i++)
+                    for (int i = 0; i < list.Count; i++)
                     {
                         GameObject prefab = list[i];
                         if (prefab == null || prefab.GetComponent<ItemDrop>() == null)
@@ -1175,10 +1173,9 @@ namespace HeimToolz
 
             GameObject sourcePrefab = null;
             string[] sources = new string[] { "piece_chest_wood", "piece_chest" };
-            int i;
             // The loop stops at the first source that exists: the wood chest, then the plain
             // chest.
-            for (i = 0; i < sources.Length && sourcePrefab == null; i++)
+            for (int i = 0; i < sources.Length && sourcePrefab == null; i++)
             {
                 try
                 {
@@ -1326,8 +1323,7 @@ namespace HeimToolz
             // Everything except transforms, mesh filters and renderers is destroyed, so the copy
             // keeps its look but loses colliders, network views and behaviours.
             Component[] components = visual.GetComponentsInChildren<Component>(true);
-            int i;
-            for (i = components.Length - 1; i >= 0; i--)
+            for (int i = components.Length - 1; i >= 0; i--)
             {
                 Component component = components[i];
                 if (component == null)
@@ -1342,8 +1338,7 @@ namespace HeimToolz
 
             // Renderers are switched on explicitly, since the copy may carry disabled ones.
             Renderer[] renderers = visual.GetComponentsInChildren<Renderer>(true);
-            int r;
-            for (r = 0; r < renderers.Length; r++)
+            for (int r = 0; r < renderers.Length; r++)
             {
                 if (renderers[r] != null)
                     renderers[r].enabled = true;
@@ -1353,7 +1348,7 @@ namespace HeimToolz
             if (pieceLayer >= 0)
             {
                 Transform[] transforms = visual.GetComponentsInChildren<Transform>(true);
-                for (i = 0; i < transforms.Length; i++)
+                for (int i = 0; i < transforms.Length; i++)
                     transforms[i].gameObject.layer = pieceLayer;
             }
         }
@@ -1383,8 +1378,7 @@ namespace HeimToolz
             // Only the three base trophies are cleared when another trophy is requested, so a
             // marker switched between them does not show two trophies.
             string[] oldTrophyNames = new string[] { "TrophyDeer", "TrophyBoar", "TrophyNeck" };
-            int i;
-            for (i = 0; i < oldTrophyNames.Length; i++)
+            for (int i = 0; i < oldTrophyNames.Length; i++)
             {
                 if (oldTrophyNames[i] == trophyPrefabName)
                     continue;
@@ -1434,7 +1428,7 @@ namespace HeimToolz
             visual.transform.localScale = Vector3.one * 0.65f;
 
             Component[] components = visual.GetComponentsInChildren<Component>(true);
-            for (i = components.Length - 1; i >= 0; i--)
+            for (int i = components.Length - 1; i >= 0; i--)
             {
                 Component component = components[i];
                 if (component == null)
@@ -1451,7 +1445,7 @@ namespace HeimToolz
             int pieceLayer = LayerMask.NameToLayer("piece");
             if (pieceLayer >= 0)
             {
-                for (i = 0; i < transforms.Length; i++)
+                for (int i = 0; i < transforms.Length; i++)
                     transforms[i].gameObject.layer = pieceLayer;
             }
         }

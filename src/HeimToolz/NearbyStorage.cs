@@ -202,7 +202,7 @@ namespace HeimToolz
             {
                 return cached.Count;
             }
-            int count = CountRaw(((Humanoid)player).GetInventory(), name, quality, matchWorldLevel);
+            int count = CountRaw(player.GetInventory(), name, quality, matchWorldLevel);
             List<Container> containers = GetNearbyContainers(player.transform.position);
             for (int i = 0; i < containers.Count; i++)
             {
@@ -278,7 +278,7 @@ namespace HeimToolz
         internal static bool Consume(Player player, Piece.Requirement[] requirements, int qualityLevel, int itemQuality, int multiplier)
         {
             if (player == null || requirements == null) return false;
-            Inventory mainInv = ((Humanoid)player).GetInventory();
+            Inventory mainInv = player.GetInventory();
             List<Container> containers = GetNearbyContainers(player.transform.position);
             for (int i = 0; i < requirements.Length; i++)
             {
@@ -340,18 +340,18 @@ namespace HeimToolz
             int amount = 1;
             try
             {
-                FieldInfo af = AccessTools.Field(typeof(InventoryGui), "m_craftAmount");
-                if (af != null)
+                FieldInfo amountField = AccessTools.Field(typeof(InventoryGui), "m_craftAmount");
+                if (amountField != null)
                 {
-                    object v = af.GetValue(gui);
+                    object amountValue = amountField.GetValue(gui);
                     // The craft amount is at least 1. A missing or unreadable field leaves it at
                     // 1.
-                    if (v != null) amount = Mathf.Max(1, Convert.ToInt32(v));
+                    if (amountValue != null) amount = Mathf.Max(1, Convert.ToInt32(amountValue));
                 }
             }
             catch { amount = 1; }
 
-            Inventory playerInv = ((Humanoid)player).GetInventory();
+            Inventory playerInv = player.GetInventory();
             if (playerInv == null) return;
             List<Container> containers = GetNearbyContainers(player.transform.position);
             for (int i = 0; i < recipe.m_resources.Length; i++)
@@ -378,16 +378,14 @@ namespace HeimToolz
                     int available = CountRaw(inv, itemName, -1, true);
                     int move = Mathf.Min(shortage, available);
                     if (move <= 0) continue;
-                    ItemDrop.ItemData prefab = req.m_resItem.m_itemData;
                     // A clone of the recipe's item data sized to the moved amount. The container's
                     // own stack is never handed over.
-                    ItemDrop.ItemData proto = prefab.Clone();
+                    ItemDrop.ItemData proto = req.m_resItem.m_itemData.Clone();
                     proto.m_stack = move;
                     // Removal happens before the add. If the player cannot take the items, they
                     // are put back into the same container and the shortage stays unchanged, so
                     // the next container is tried.
-                    bool removed = RemoveItems(inv, itemName, move, -1, true);
-                    if (!removed) continue;
+                    if (!RemoveItems(inv, itemName, move, -1, true)) continue;
                     bool added = false;
                     try { added = playerInv.AddItem(proto); } catch { }
                     if (!added)
@@ -403,7 +401,7 @@ namespace HeimToolz
             InvalidateCounts();
         }
 
-        private static object _extraSlotsIsItemInSlot;
+        private static MethodInfo _extraSlotsIsItemInSlot;
         private static bool _extraSlotsApiResolved;
 
         /// <summary>
@@ -427,7 +425,7 @@ namespace HeimToolz
                     }
                 }
                 if (_extraSlotsIsItemInSlot == null) return false;
-                object r = ((MethodInfo)_extraSlotsIsItemInSlot).Invoke(null, new object[] { item });
+                object r = _extraSlotsIsItemInSlot.Invoke(null, new object[] { item });
                 return r is bool && (bool)r;
             }
             catch { return false; }
@@ -448,8 +446,8 @@ namespace HeimToolz
 
             try
             {
-                var eq = AccessTools.Field(item.GetType(), "m_equipped");
-                if (eq != null && eq.FieldType == typeof(bool) && Convert.ToBoolean(eq.GetValue(item))) return true;
+                var equippedField = AccessTools.Field(item.GetType(), "m_equipped");
+                if (equippedField != null && equippedField.FieldType == typeof(bool) && Convert.ToBoolean(equippedField.GetValue(item))) return true;
             }
             catch { }
 
@@ -538,7 +536,7 @@ namespace HeimToolz
         internal static void AutoSort(Player player)
         {
             if (!Active || !HeimToolzPlugin.AutoSortEnabled.Value || player == null) return;
-            Inventory inv = ((Humanoid)player).GetInventory();
+            Inventory inv = player.GetInventory();
             if (inv == null) return;
             List<Container> containers = GetNearbyContainers(player.transform.position);
             if (containers.Count == 0)
@@ -567,9 +565,9 @@ namespace HeimToolz
                 List<Container> acceptors = new List<Container>();
                 for (int i = 0; i < containers.Count; i++)
                 {
-                    Inventory c = null;
-                    try { c = containers[i].GetInventory(); } catch { }
-                    if (CountRaw(c, sharedName, -1, true) <= 0) continue;
+                    Inventory containerInventory = null;
+                    try { containerInventory = containers[i].GetInventory(); } catch { }
+                    if (CountRaw(containerInventory, sharedName, -1, true) <= 0) continue;
                     acceptors.Add(containers[i]);
                 }
                 if (acceptors.Count == 0) continue;
@@ -581,9 +579,9 @@ namespace HeimToolz
                     bool placed = false;
                     for (int i = 0; i < acceptors.Count; i++)
                     {
-                        Inventory c = null;
-                        try { c = acceptors[i].GetInventory(); } catch { }
-                        if (!TryAddOne(c, item)) continue;
+                        Inventory containerInventory = null;
+                        try { containerInventory = acceptors[i].GetInventory(); } catch { }
+                        if (!TryAddOne(containerInventory, item)) continue;
                         item.m_stack -= 1;
                         moved++;
                         placed = true;
@@ -619,14 +617,13 @@ namespace HeimToolz
         internal static bool PullOneToPlayer(Player player, string name, Vector3 center)
         {
             if (player == null || string.IsNullOrEmpty(name)) return false;
-            Inventory main = ((Humanoid)player).GetInventory();
+            Inventory main = player.GetInventory();
             if (main == null) return false;
             ItemDrop.ItemData source = FindAndTakeOne(player, name, center);
             if (source == null) return false;
             try
             {
-                bool added = main.AddItem(source);
-                if (added) { InvalidateCounts(); return true; }
+                if (main.AddItem(source)) { InvalidateCounts(); return true; }
             }
             catch
             {
