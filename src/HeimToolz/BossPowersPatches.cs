@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace HeimToolz
 {
-    // --- Yagluth (Boss Prize VI) ---
+    // --- Yagluth ---
     // Applies Farming skill bonus to the local player only.
 
     [HarmonyPatch]
@@ -68,7 +68,7 @@ namespace HeimToolz
         }
     }
 
-    // --- Moder (Boss Prize V) ---
+    // --- Moder ---
 
     [HarmonyPatch]
     internal static class BossModerTailwindPatch
@@ -131,7 +131,7 @@ namespace HeimToolz
         }
     }
 
-    // --- Elder (Boss Prize IV) ---
+    // --- Elder ---
 
     [HarmonyPatch]
     internal static class ElderResourceDamagePatch
@@ -233,10 +233,10 @@ namespace HeimToolz
             {
                 // The private field is found by name. If it is absent, nothing is written, but
                 // activation is still blocked.
-                FieldInfo cooldown = AccessTools.Field(typeof(Player), "m_guardianPowerCooldown");
-                if (cooldown != null)
+                FieldInfo cooldownField = AccessTools.Field(typeof(Player), "m_guardianPowerCooldown");
+                if (cooldownField != null)
                 {
-                    cooldown.SetValue(__instance, 0f);
+                    cooldownField.SetValue(__instance, 0f);
                 }
             }
             catch

@@ -14,14 +14,14 @@ namespace HeimToolz
     /// Keeps a tiny per-hive progress snapshot up to date on every hive update
     /// so hover math can interpolate between updates.
     ///
-    /// Snapshot: last observed m_product (seconds), Unity clock time and honey level.
-    /// Interpolation projects m_product forward by elapsed unity seconds at 1:1.
+    /// Snapshot: last observed s_product (seconds), Unity clock time and honey level.
+    /// Interpolation projects s_product forward by elapsed unity seconds at 1:1.
     /// </summary>
     [HarmonyPatch(typeof(Beehive), "UpdateBees")]
     internal static class BeehiveUpdatePatch
     {
         /// <summary>
-        /// One entry per hive, holding m_product as it was at the last UpdateBees call.
+        /// One entry per hive, holding the ZDO's s_product as it was at the last UpdateBees call.
         /// </summary>
         internal sealed class ProgressSnapshot
         {
@@ -125,11 +125,11 @@ namespace HeimToolz
 
             try
             {
-                ZNetView nvFromLevel = GetNView(hive);
-                ZDO zdoFromLevel = nvFromLevel == null ? null : nvFromLevel.GetZDO();
-                if (zdoFromLevel != null)
+                ZNetView nview = GetNView(hive);
+                ZDO zdo = nview == null ? null : nview.GetZDO();
+                if (zdo != null)
                 {
-                    return zdoFromLevel.GetInt(ZDOVars.s_level, 0);
+                    return zdo.GetInt(ZDOVars.s_level, 0);
                 }
             }
             catch

@@ -76,7 +76,7 @@ namespace HeimToolz
                 if (prev != null)
                 {
                     if (prev.opcode == OpCodes.Ldarg_0 && cur.opcode == OpCodes.Ldfld
-                        && cur.operand is System.Reflection.FieldInfo f && f.Name == "m_exploreRadius")
+                        && cur.operand is FieldInfo f && f.Name == "m_exploreRadius")
                     {
                         // Pass the player argument to GetExploreRadius.
                         yield return new CodeInstruction(OpCodes.Ldarg_2);

@@ -242,12 +242,12 @@ namespace HeimToolz
                     }
                     if (entryItem == null || entryItem.m_shared == null) continue;
                     if (entryItem.m_shared.m_name != itemName) continue;
-                    float burnTimer = entryItem.m_shared.m_foodBurnTime;
+                    float burnTime = entryItem.m_shared.m_foodBurnTime;
                     // Falls back to the extra-slot item's burn time when the entry's is zero or
                     // negative. If both are, the result is false, so the food is never treated as
                     // expiring.
-                    if (burnTimer <= 0f) burnTimer = item.m_shared.m_foodBurnTime;
-                    if (burnTimer <= 0f) return false;
+                    if (burnTime <= 0f) burnTime = item.m_shared.m_foodBurnTime;
+                    if (burnTime <= 0f) return false;
 
                     FieldInfo timeField = entryType.GetField("m_time", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     if (timeField == null) return false;
@@ -256,7 +256,7 @@ namespace HeimToolz
 
                     float foodTime = Convert.ToSingle(timeField.GetValue(entry));
                     // Example: burn time 1200 and m_time 600 gives true; m_time 601 gives false.
-                    return foodTime <= burnTimer * 0.5f;
+                    return foodTime <= burnTime * 0.5f;
                 }
             }
             catch

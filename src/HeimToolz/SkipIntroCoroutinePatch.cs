@@ -10,8 +10,7 @@ static class SkipIntroCoroutinePatch {
     /// bool MoveNext; returns null when none matches.
     /// </summary>
     private static MethodBase TargetMethod() {
-        var type = typeof(FejdStartup);
-        var nestedTypes = type.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic);
+        var nestedTypes = typeof(FejdStartup).GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic);
         for (int i = 0; i < nestedTypes.Length; i++) {
             var name = nestedTypes[i].Name;
             if (name.IndexOf("PlayIntroCinematic", System.StringComparison.OrdinalIgnoreCase) >= 0) {

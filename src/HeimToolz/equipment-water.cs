@@ -11,7 +11,7 @@ static class EquipmentInWaterUtil {
     /// land.
     /// </summary>
     public static bool IsSwimmingForEquipment(Character character) {
-        return HeimToolzPlugin.On(HeimToolzPlugin.WaterEquipmentEnabled) ? false : character.IsSwimming();
+        return !HeimToolzPlugin.On(HeimToolzPlugin.WaterEquipmentEnabled) && character.IsSwimming();
     }
 
     /// <summary>

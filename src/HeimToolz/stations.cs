@@ -55,8 +55,7 @@ static class FermenterHoverPatch {
             var status = statusMethod.Invoke(__instance, null);
             // Progress is shown only while the status name contains Fermenting.
             if (status == null || status.ToString().IndexOf("Fermenting", System.StringComparison.OrdinalIgnoreCase) < 0) return;
-            var time = timeMethod.Invoke(__instance, null);
-            var elapsed = System.Convert.ToSingle(time);
+            var elapsed = System.Convert.ToSingle(timeMethod.Invoke(__instance, null));
             // Total is floored at one second so the division never hits zero; e.g. 300 s elapsed
             // of 600 shows 50%, and values past the total cap at 100%.
             var total = Mathf.Max(1f, HeimToolzPlugin.FermenterMinutes.Value * 60f);
@@ -82,8 +81,7 @@ static class FermenterCoverPatch {
         var name = __result.ToString();
         if (name.IndexOf("Cover", System.StringComparison.OrdinalIgnoreCase) < 0 && name.IndexOf("Exposed", System.StringComparison.OrdinalIgnoreCase) < 0) return;
         try {
-            var fermenting = System.Enum.Parse(type, "Fermenting");
-            __result = fermenting;
+            __result = System.Enum.Parse(type, "Fermenting");
         } catch {
         }
     }
