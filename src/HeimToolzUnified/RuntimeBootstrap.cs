@@ -13,7 +13,7 @@ namespace HeimToolzUnified
     internal static class RuntimeBootstrap
     {
         private const string BootstrapHarmonyId = "HeimToolz.SingleAssembly.Bootstrap";
-        private static HarmonyLib.Harmony _bootstrapHarmony;
+        private static Harmony _bootstrapHarmony;
         private static bool _initialized;
         private static bool _attached;
 
@@ -50,7 +50,7 @@ namespace HeimToolzUnified
                 }
 
                 _bootstrapHarmony =
-                    new HarmonyLib.Harmony(BootstrapHarmonyId);
+                    new Harmony(BootstrapHarmonyId);
 
                 _bootstrapHarmony.Patch(
                     coreAwake,
@@ -69,10 +69,7 @@ namespace HeimToolzUnified
         {
             try
             {
-                var types =
-                    typeof(RuntimeBootstrap).Assembly.GetTypes();
-
-                foreach (var candidate in types)
+                foreach (var candidate in typeof(RuntimeBootstrap).Assembly.GetTypes())
                 {
                     if (candidate == null)
                     {
@@ -84,19 +81,14 @@ namespace HeimToolzUnified
                         continue;
                     }
 
-                    var attributes =
-                        candidate.GetCustomAttributes(
-                            typeof(BepInPlugin),
-                            false);
-
-                    foreach (var attribute in attributes)
+                    foreach (var attribute in candidate.GetCustomAttributes(typeof(BepInPlugin), false))
                     {
                         var info = attribute as BepInPlugin;
 
                         if (info != null &&
                             string.Equals(
                                 info.GUID,
-                                "HeimToolz.Valheim",
+                                RuntimeHost.CorePluginGuid,
                                 StringComparison.Ordinal))
                         {
                             return candidate;

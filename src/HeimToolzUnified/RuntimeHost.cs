@@ -228,7 +228,7 @@ namespace HeimToolzUnified
             // Remote WiFi hook installed, so craft/build is never left with neither set of hooks.
             if (RemoteWiFiEnabled != null && RemoteWiFiEnabled.Value && _remoteWiFiPatchesReady) NeutralizeOriginalNearbyStorageCraftBuild();
             else if (RemoteWiFiEnabled != null && RemoteWiFiEnabled.Value) Logger.LogWarning("Remote WiFi did not install every required hook. Original Nearby Storage craft/build hooks were left untouched.");
-            Logger.LogInfo("HeimToolz 1.0.7 single-assembly runtime initialized.");
+            Logger.LogInfo("HeimToolz " + RuntimeVersion + " single-assembly runtime initialized.");
             Logger.LogInfo("Single-config architecture active. HeimToolz core config: " + (_heimPlugin != null && _heimPlugin.Config != null ? _heimPlugin.Config.ConfigFilePath : "(unavailable)"));
             Logger.LogInfo("HeimToolz modules are active; BossPowers uses the permanent passive implementation.");
             Logger.LogInfo("Pathfinder multiplies the vanilla m_exploreRadius value inside Minimap.UpdateExplore; optional max-Crossbow Grappling Hook upgrade enabled.");
@@ -391,8 +391,7 @@ namespace HeimToolzUnified
                 ZNetScene scene = ZNetScene.instance; if (scene == null) return;
                 // m_namedPrefabs is private, so it is read by reflection.
                 FieldInfo namedPrefabsField = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
-                object namedObject = namedPrefabsField != null ? namedPrefabsField.GetValue(scene) : null;
-                IDictionary dictionary = namedObject as IDictionary;
+                IDictionary dictionary = namedPrefabsField != null ? namedPrefabsField.GetValue(scene) as IDictionary : null;
                 if (dictionary == null) { RemoteWiFiLog("Could not access ZNetScene named prefab dictionary."); return; }
                 foreach (DictionaryEntry entry in dictionary)
                 {
@@ -447,7 +446,7 @@ namespace HeimToolzUnified
                         replacementChests[zdo] = record; AddRecordToIndex(record, replacementTotals, replacementByItem); indexed++;
                         // The budget is checked only after an indexed chest. ZDOs that are skipped
                         // rely on the per-batch yield below.
-                        TimeSpan elapsed = watch.Elapsed; if (elapsed.TotalMilliseconds >= RemoteWiFiScanBudgetMs.Value) { watch.Restart(); yield return null; }
+                        if (watch.Elapsed.TotalMilliseconds >= RemoteWiFiScanBudgetMs.Value) { watch.Restart(); yield return null; }
                     }
                     // Yields once per batch, so a long run of skipped ZDOs still spreads across
                     // frames.
@@ -562,8 +561,7 @@ namespace HeimToolzUnified
                 if (zdo == null || !zdo.IsValid() || zdo.GetLong(ZDOVars.s_creator, 0L) != Player.m_localPlayer.GetPlayerID()) return;
                 GameObject go = container.gameObject; if (go == null || go.GetComponent<Ship>() != null || go.GetComponent<Vagon>() != null || go.GetComponent<TombStone>() != null || go.GetComponent<Piece>() == null) return;
                 string prefabName = NormalizePrefabName(go.name); _remotePrefabNames.Add(prefabName); _remotePrefabSizes[prefabName] = new RemoteChestSize { Width = Mathf.Max(1, container.m_width), Height = Mathf.Max(1, container.m_height) };
-                RemoteChestRecord record = BuildRemoteChestRecord(zdo, prefabName, Player.m_localPlayer.GetPlayerID());
-                ReplaceRemoteRecord(record);
+                ReplaceRemoteRecord(BuildRemoteChestRecord(zdo, prefabName, Player.m_localPlayer.GetPlayerID()));
             }
             catch (Exception ex) { RemoteWiFiLog("Loaded chest cache update failed: " + ex.Message); }
         }
@@ -687,7 +685,7 @@ namespace HeimToolzUnified
                 int removed = Instance.RemoveRemoteWiFiItem(itemName, amount);
                 if (removed == amount)
                 {
-                        Instance.RemoteWiFiLog("Machine interaction consumed " + amount + "x " + itemName + " from Remote WiFi.");
+                    Instance.RemoteWiFiLog("Machine interaction consumed " + amount + "x " + itemName + " from Remote WiFi.");
                     return true;
                 }
             }
@@ -876,8 +874,7 @@ namespace HeimToolzUnified
                 {
                     // Each chest touched is saved and its index record rebuilt inside
                     // RemoveRemoteWiFiItem.
-                    int remote = RemoveRemoteWiFiItem(need.Name, remaining);
-                    remaining -= remote;
+                    remaining -= RemoveRemoteWiFiItem(need.Name, remaining);
                 }
                 // The inventory-last order takes carried items only for what the chests could not
                 // cover.
