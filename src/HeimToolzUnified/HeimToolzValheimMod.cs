@@ -8,7 +8,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace HeimToolzUnified
 {
@@ -18,20 +17,20 @@ namespace HeimToolzUnified
         private static void Prefix(Character __instance, HitData hit)
         {
             var host = RuntimeHost.Instance;
-            var playerRef = Player.m_localPlayer;
-            if (host == null || !host.BossModuleEnabled() || playerRef == null || hit == null) return;
+            var localPlayer = Player.m_localPlayer;
+            if (host == null || !host.BossModuleEnabled() || localPlayer == null || hit == null) return;
 
             // The damage bonus is applied before the target check below, so it covers anything the
             // local player hits. The resistances that follow apply only to hits taken by the local
             // player.
             var attacker = hit.GetAttacker();
-            if (attacker == playerRef && host.IsYagluthActive())
+            if (attacker == localPlayer && host.IsYagluthActive())
             {
                 float playerDamageBonus = 1f + RuntimeHost.Percent(host.GetConfiguredFloat("YagluthDamage", 10f));
                 hit.ApplyModifier(playerDamageBonus);
             }
 
-            if (__instance != playerRef) return;
+            if (__instance != localPlayer) return;
 
             // Each resistance scales only its own damage type. All other damage types in the hit
             // pass through unchanged.
@@ -118,7 +117,7 @@ namespace HeimToolzUnified
             if (host == null || !host.BossModuleEnabled()) return true;
             // Returning false skips vanilla activation for the local player while the boss module
             // is enabled. Other players keep the original behaviour.
-            if (Player.m_localPlayer != null &&    __instance ==    Player.m_localPlayer) return false;
+            if (Player.m_localPlayer != null && __instance == Player.m_localPlayer) return false;
             return true;
         }
     }
@@ -254,12 +253,12 @@ namespace HeimToolzUnified
                 if (RuntimeHost.Instance != null)
                 {
                     // The grappling point may sit on a child object, including an inactive one.
-                    GrapplingPoint grip = __instance.GetComponent<GrapplingPoint>();
-                    if (grip == null) grip = __instance.GetComponentInChildren<GrapplingPoint>(true);
-                    RuntimeHost.Instance.TuneRuntimeGrapplePoint(grip);
+                    GrapplingPoint grapplingPoint = __instance.GetComponent<GrapplingPoint>();
+                    if (grapplingPoint == null) grapplingPoint = __instance.GetComponentInChildren<GrapplingPoint>(true);
+                    RuntimeHost.Instance.TuneRuntimeGrapplePoint(grapplingPoint);
                 }
 
-                Vector3 slingshotDir = playerOwner.GetAimDir(__instance.transform.position);
+                Vector3 aimDir = playerOwner.GetAimDir(__instance.transform.position);
                 float projectileVelocityMagnitude = velocity.magnitude;
                 Vector3 currentProjectileVelocity = Vector3.zero;
                 if (ProjectileVelocityField != null)
@@ -277,16 +276,16 @@ namespace HeimToolzUnified
 
                 // Redirects the shot along the aim direction while keeping its speed. A near-zero
                 // direction or speed leaves the launch as it was.
-                if (slingshotDir.sqrMagnitude > 0.0001f && projectileVelocityMagnitude > 0.01f)
+                if (aimDir.sqrMagnitude > 0.0001f && projectileVelocityMagnitude > 0.01f)
                 {
-                    slingshotDir.Normalize();
-                    Vector3 correctedVel = slingshotDir * projectileVelocityMagnitude;
+                    aimDir.Normalize();
+                    Vector3 correctedVel = aimDir * projectileVelocityMagnitude;
                     if (ProjectileVelocityField != null)
                     {
                         try { ProjectileVelocityField.SetValue(__instance, correctedVel); }
                         catch { }
                     }
-                    __instance.transform.rotation = Quaternion.LookRotation(slingshotDir);
+                    __instance.transform.rotation = Quaternion.LookRotation(aimDir);
                 }
 
                 // With no gravity or drag the shot flies in a straight line at constant speed, and

@@ -1,5 +1,5 @@
-// Stand-in for part of the Unity engine (UnityEngine.Events, UnityEngine.UI, UnityEngine.SceneManagement,
-// UnityEngine.Rendering), written for HeimToolz's tests; not Unity's code.
+// Stand-in for part of the Unity engine (UnityEngine.Events, UnityEngine.UI, UnityEngine.SceneManagement),
+// written for HeimToolz's tests; not Unity's code.
 using System;
 using System.Collections.Generic;
 
@@ -86,13 +86,5 @@ namespace UnityEngine.SceneManagement
         internal static Scene DontDestroyOnLoadScene { get; } = new Scene(2);
 
         public static Scene GetActiveScene() => s_active;
-    }
-}
-
-namespace UnityEngine.Rendering
-{
-    // Only here so that the namespace exists: the mod imports UnityEngine.Rendering but uses none of its types.
-    public enum ShadowCastingMode
-    {
     }
 }
