@@ -421,7 +421,7 @@ namespace HeimToolzUpdate110
                 }
 
                 var generic = method.MakeGenericMethod(settingType);
-                var value = generic.Invoke(
+                return generic.Invoke(
                     config,
                     new object[]
                     {
@@ -429,9 +429,7 @@ namespace HeimToolzUpdate110
                         key,
                         defaultValue,
                         new ConfigDescription(description)
-                    });
-
-                return value as ConfigEntryBase;
+                    }) as ConfigEntryBase;
             }
 
             return null;

@@ -131,12 +131,12 @@ namespace HeimToolzUpdate110
             {
                 // While either switch is off, the original method runs unchanged and decides what
                 // to do itself.
-                if (_masterEnabled != null && !Convert.ToBoolean(_masterEnabled.BoxedValue))
+                if (_masterEnabled != null && !_masterEnabled.Value)
                 {
                     return true;
                 }
 
-                if (_enabled != null && !Convert.ToBoolean(_enabled.BoxedValue))
+                if (_enabled != null && !_enabled.Value)
                 {
                     return true;
                 }

@@ -54,9 +54,9 @@ namespace HeimToolzUpdate110
 
         private static ConfigEntry<T> GetConfig<T>(Assembly assembly, string fieldName)
         {
-            FieldInfo f = ReflectionUtil.FindStaticField(assembly, fieldName);
-            if (f == null) return null;
-            return f.GetValue(null) as ConfigEntry<T>;
+            FieldInfo field = ReflectionUtil.FindStaticField(assembly, fieldName);
+            if (field == null) return null;
+            return field.GetValue(null) as ConfigEntry<T>;
         }
 
         private static int PatchPrefix(Harmony harmony, MethodInfo target, string prefixName)
@@ -100,7 +100,7 @@ namespace HeimToolzUpdate110
             if (legacyPatches.Count == 0) return;
 
             List<MethodBase> allPatched = new List<MethodBase>();
-            try { foreach (MethodBase m in Harmony.GetAllPatchedMethods()) if (m != null) allPatched.Add(m); }
+            try { foreach (MethodBase method in Harmony.GetAllPatchedMethods()) if (method != null) allPatched.Add(method); }
             catch { }
 
             for (int methodIndex = 0; methodIndex < allPatched.Count; methodIndex++)
@@ -123,9 +123,9 @@ namespace HeimToolzUpdate110
 
         private static bool RoutingEnabled()
         {
-            if ((object)_masterEnabled != null && !_masterEnabled.Value) return false;
-            if ((object)_autoCraftingEnabled != null && !_autoCraftingEnabled.Value) return false;
-            return (object)_depositOutputs == null || _depositOutputs.Value;
+            if (_masterEnabled != null && !_masterEnabled.Value) return false;
+            if (_autoCraftingEnabled != null && !_autoCraftingEnabled.Value) return false;
+            return _depositOutputs == null || _depositOutputs.Value;
         }
 
         private static bool SmelterSpawnPrefix(Smelter __instance, string ore, ref int stack)
@@ -397,7 +397,7 @@ namespace HeimToolzUpdate110
             _enabled = GetConfig<bool>(assembly, "SimplePathfinderEnabled");
             _multiplier = GetConfig<float>(assembly, "SimplePathfinderMultiplier");
             _masterEnabled = GetConfig<bool>(assembly, "MasterEnabled");
-            if ((object)_enabled == null || (object)_multiplier == null)
+            if (_enabled == null || _multiplier == null)
             {
                 UpdateLog.Warn("Pathfinder live update could not find the simplified Pathfinder config entries. Existing Pathfinder behavior was left untouched.");
                 return;
@@ -425,9 +425,9 @@ namespace HeimToolzUpdate110
 
         private static ConfigEntry<T> GetConfig<T>(Assembly assembly, string fieldName)
         {
-            FieldInfo f = ReflectionUtil.FindStaticField(assembly, fieldName);
-            if (f == null) return null;
-            return f.GetValue(null) as ConfigEntry<T>;
+            FieldInfo field = ReflectionUtil.FindStaticField(assembly, fieldName);
+            if (field == null) return null;
+            return field.GetValue(null) as ConfigEntry<T>;
         }
 
         private static MethodInfo FindUpdateExplore()
@@ -477,12 +477,12 @@ namespace HeimToolzUpdate110
 
         private static bool MasterIsEnabled()
         {
-            return (object)_masterEnabled == null || _masterEnabled.Value;
+            return _masterEnabled == null || _masterEnabled.Value;
         }
 
         private static float GetMultiplier()
         {
-            float multiplier = ((object)_multiplier != null) ? _multiplier.Value : 1f;
+            float multiplier = _multiplier != null ? _multiplier.Value : 1f;
             if (float.IsNaN(multiplier) || float.IsInfinity(multiplier)) return 1f;
             if (multiplier < 0f) return 0f;
             return multiplier;
@@ -493,7 +493,7 @@ namespace HeimToolzUpdate110
             __state = float.NaN;
             try
             {
-                if (__instance == null || player == null || !ReferenceEquals(player, Player.m_localPlayer) || !MasterIsEnabled() || (object)_enabled == null || !_enabled.Value) return;
+                if (__instance == null || player == null || !ReferenceEquals(player, Player.m_localPlayer) || !MasterIsEnabled() || _enabled == null || !_enabled.Value) return;
                 float radius = Convert.ToSingle(_exploreRadiusField.GetValue(__instance), CultureInfo.InvariantCulture);
                 __state = radius;
                 _exploreRadiusField.SetValue(__instance, radius * GetMultiplier());
@@ -515,10 +515,10 @@ namespace HeimToolzUpdate110
             return __exception;
         }
 
-        private static void RestoreRadius(Minimap minimap, float state)
+        private static void RestoreRadius(Minimap minimap, float originalRadius)
         {
-            if (minimap == null || _exploreRadiusField == null || float.IsNaN(state)) return;
-            try { _exploreRadiusField.SetValue(minimap, state); }
+            if (minimap == null || _exploreRadiusField == null || float.IsNaN(originalRadius)) return;
+            try { _exploreRadiusField.SetValue(minimap, originalRadius); }
             catch { }
         }
 
@@ -531,7 +531,7 @@ namespace HeimToolzUpdate110
         {
             try
             {
-                if (!MasterIsEnabled() || (object)_enabled == null || !_enabled.Value || _exploreRadiusField == null) return;
+                if (!MasterIsEnabled() || _enabled == null || !_enabled.Value || _exploreRadiusField == null) return;
                 Minimap minimap = Minimap.instance;
                 Player player = Player.m_localPlayer;
                 if (minimap == null || player == null) return;

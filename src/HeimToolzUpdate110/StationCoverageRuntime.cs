@@ -96,12 +96,12 @@ namespace HeimToolzUpdate110
             for (int i = 0; i < _registerMethods.Length; i++)
             {
                 System.Reflection.MethodInfo method = _registerMethods[i];
-                System.Reflection.ParameterInfo[] ps = method.GetParameters();
+                System.Reflection.ParameterInfo[] parameters = method.GetParameters();
 
-                if (ps.Length != 1) continue;
+                if (parameters.Length != 1) continue;
                 // Match on the runtime type, so a method taking a base type also receives
                 // subclasses such as machines derived from Smelter.
-                if (!ps[0].ParameterType.IsAssignableFrom(instanceType)) continue;
+                if (!parameters[0].ParameterType.IsAssignableFrom(instanceType)) continue;
 
                 try
                 {
