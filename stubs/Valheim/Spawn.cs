@@ -4,18 +4,12 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum Biome
-{
-    Meadows = 1,
-    BlackForest = 8
-}
-
 public class SpawnSystem : MonoBehaviour
 {
     public class SpawnData
     {
         public GameObject m_prefab;
-        public Biome m_biome = Biome.Meadows;
+        public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     }
 
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();

@@ -10,6 +10,12 @@ using UnityEngine;
 
 public class Heightmap : MonoBehaviour
 {
+    public enum Biome
+    {
+        Meadows = 1,
+        BlackForest = 8
+    }
+
     public static Color m_paintMaskDirt = new Color(1f, 0f, 0f, 1f);
     public static Color m_paintMaskNothing = new Color(0f, 0f, 0f, 1f);
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();

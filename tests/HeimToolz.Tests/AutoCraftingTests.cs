@@ -8,7 +8,7 @@ using Xunit;
 
 namespace HeimToolz.Tests
 {
-    /// <summary>A1-A12: AutoCrafting keeps stations, fires and Deep North machines supplied from nearby chests.</summary>
+    /// <summary>AutoCrafting keeps stations, fires and Deep North machines supplied from nearby chests.</summary>
     [Collection("Game")]
     public class AutoCraftingTests
     {

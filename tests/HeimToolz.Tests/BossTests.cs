@@ -6,7 +6,7 @@ using Xunit;
 
 namespace HeimToolz.Tests
 {
-    /// <summary>B1-B8 boss powers and the status-effect HUD, V4 Pathfinder fog radius, G1-G4 grappling-hook upgrade.</summary>
+    /// <summary>Boss powers and the status-effect HUD, the Pathfinder fog radius and the grappling-hook upgrade.</summary>
     [Collection("Game")]
     public class BossTests
     {

@@ -33,7 +33,7 @@ namespace HeimToolz.Tests
             BepInEx.Logging.Logger.Listeners.Clear();
             BepInEx.Logging.Logger.Listeners.Add(new Capture());
             Chainloader.Initialize(Root);
-            // A value saved under the old AutoCrafting key, and one already saved under a new key (S7).
+            // A value saved under the old AutoCrafting key, and one already saved under a new key.
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "HeimToolz.Valheim.cfg"),
                 "[18 - AutoCrafting]\nRange = 35\n\n[19 - AutoCrafting]\n30 - Kiln Charcoal Target = 50\n");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "HeimToolz.dll"), Path.Combine(Paths.PluginPath, "HeimToolz.dll"));

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace HeimToolz.Tests
 {
-    /// <summary>H1-H8 (hunting grounds) and S2 (the per-frame driver), run from the started plug-in.</summary>
+    /// <summary>Hunting grounds and the per-frame driver, run from the started plug-in.</summary>
     [Collection("Game")]
     public class HuntingTests : IDisposable
     {
@@ -182,7 +182,7 @@ namespace HeimToolz.Tests
                 player.AddComponent<Player>();
                 var list = new SpawnSystemList();
                 foreach (GameObject prefab in new[] { Creature(w, "Greydwarf"), Creature(w, "Deer"), player })
-                    list.m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = prefab, m_biome = Biome.BlackForest });
+                    list.m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = prefab, m_biome = Heightmap.Biome.BlackForest });
                 w.Make("_SpawnSystem").AddComponent<SpawnSystem>().m_spawnLists.Add(list);
                 Game.Frames(12.2f, 0.2f);
                 Assert.Equal(Base.Append("heim_hunting_blackforest_greydwarf_spawner").OrderBy(n => n), Names(table));

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace HeimToolz.Tests
 {
-    /// <summary>S1, S3-S7: the start and the settings every part reads.</summary>
+    /// <summary>The start and the settings every part reads.</summary>
     [Collection("Game")]
     public class StartTests
     {
@@ -101,7 +101,7 @@ namespace HeimToolz.Tests
         }
     }
 
-    /// <summary>S8: runs after every other collection, since it takes the runtime down.</summary>
+    /// <summary>Runtime teardown: runs after every other collection, since it takes the runtime down.</summary>
     [Collection("Teardown")]
     public class TeardownTests
     {

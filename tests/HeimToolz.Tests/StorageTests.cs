@@ -10,11 +10,11 @@ using Xunit;
 
 namespace HeimToolz.Tests
 {
-    /// <summary>N1-N15: nearby chests, Remote WiFi chests and chest SORT.</summary>
+    /// <summary>Nearby chests, Remote WiFi chests and chest SORT.</summary>
     [Collection("Game")]
     public class StorageTests
     {
-        // The core's craft/build hooks that RuntimeHost unpatches when Remote WiFi starts on (N14).
+        // The core's craft/build hooks that RuntimeHost unpatches when Remote WiFi starts on.
         private static readonly Type[] CoreCraftBuildHooks =
         {
             typeof(NearbyStorageBuildCheckContextPatch), typeof(NearbyStorageCraftCheckContextPatch),
@@ -202,7 +202,7 @@ namespace HeimToolz.Tests
                 Player p = w.Player();
                 Carry(w, p, "Wood", 7);
                 // The backpack's other 31 slots are full, so the game finds no room for the club and crafts
-                // nothing: what the backpack holds is what the original found when it started.
+                // nothing: what the backpack holds is what the game's own DoCrafting found when it started.
                 w.Item("Rock", null, 1);
                 Carry(w, p, "Rock", 31);
                 Container chest = Chest(w, 5f, ("Wood", 10));

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace HeimToolz.Tests
 {
-    /// <summary>T1-T6: the terrain tools (pickaxe flatten, grid movement, hoe radius, ramp and revert pieces).</summary>
+    /// <summary>The terrain tools (pickaxe flatten, grid movement, hoe radius, ramp and revert pieces).</summary>
     [Collection("Game")]
     public class TerrainTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace HeimToolz.Tests
 {
     /// <summary>
-    /// W1-W7, V1-V3: stations, buildings and vehicles, with the settings as the plug-in binds them: fermenting 3 min,
+    /// Stations, buildings and vehicles, with the settings as the plug-in binds them: fermenting 3 min,
     /// workbench radius x1.5, honey every 1200 s up to 4, sail and rudder force x2, cart attach within 3 m.
     /// </summary>
     public partial class TweakTests
@@ -132,7 +132,7 @@ namespace HeimToolz.Tests
             using (var w = new World())
             {
                 Beehive hive = Hive(w);
-                hive.enabled = false; // updated only by the test, as the Check's timeline says
+                hive.enabled = false; // updated only by the test
                 ZDO zdo = hive.m_nview.GetZDO();
                 zdo.Set(ZDOVars.s_level, 1);
                 zdo.Set(ZDOVars.s_product, 300f);

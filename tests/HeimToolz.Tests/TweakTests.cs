@@ -4,7 +4,7 @@ using Xunit;
 namespace HeimToolz.Tests
 {
     /// <summary>
-    /// P1-P11: player tweaks, with the settings as the plug-in binds them: carry x1.5, stamina cost x0.5, stamina regen
+    /// Player tweaks, with the settings as the plug-in binds them: carry x1.5, stamina cost x0.5, stamina regen
     /// x2 and delay x0.5, eitr regen 10, food-heal delay x0.5, heal x2, build stamina x0.5, place/remove delay 0.1 s,
     /// Elder chop/pickaxe +50 %. World and vehicle tweaks are in TweakTests.World.cs.
     /// </summary>
