@@ -1,6 +1,4 @@
 using System;
-using System.Reflection;
-using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
